@@ -744,15 +744,15 @@ internal static class DriveClassifier
     }
 
     /// <summary>
-    /// QueryDosDevice expects "X" plus ":" without the backslash. Trimming both and the code
-    /// passing the bare letter follows the shown call. A return value of 0 (failure) gives "".
+    /// QueryDosDevice expects "X" plus ":" without the backslash, so only the backslash is
+    /// trimmed. A return value of 0 (failure) gives "".
     /// Trailing NULs from the multi-string result are removed.
     /// </summary>
     private static string QueryTarget(string driveName)
     {
         try
         {
-            string drive = driveName.TrimEnd('\\', ':');
+            string drive = driveName.TrimEnd('\\');
             var buffer = new char[1024];
             uint result = NativeMethods.QueryDosDevice(drive, buffer, buffer.Length);
             if (result == 0) return "";

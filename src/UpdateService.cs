@@ -16,7 +16,7 @@ namespace Festplattenwarner
         internal const string ProductUrl = "https://downloads.example/Festplattenwarner/";
         private const string UpdateJsonUrl = "https://downloads.example/Festplattenwarner/version.json";
         private const string InstallerUrl = "https://downloads.example/Festplattenwarner/downloads/FestplattenwarnerSetup.exe";
-        private const string CurrentVersion = "2026.06.02.40";
+        internal const string CurrentVersion = "2026.06.02.40";
 
         public static async Task<UpdateCheckResult> CheckAsync(Logger logger)
         {

@@ -1,0 +1,7 @@
+namespace Festplattenwarner
+{
+    internal static class FestplattenwarnerVersion
+    {
+        public const string Value = UpdateService.CurrentVersion;
+    }
+}
