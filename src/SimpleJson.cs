@@ -29,14 +29,14 @@ namespace Festplattenwarner
         /// </summary>
         public static string History(HistoryEntry entry)
         {
-            return Write(PropertiesOf(entry), false);
+            return Properties(entry, false);
         }
 
         public static HistoryEntry ReadHistory(string line)
         {
             try
             {
-                return Fill(new HistoryEntry(), (Dictionary<string, object>)Parse(line));
+                return ReadProperties<HistoryEntry>(line);
             }
             catch
             {
@@ -46,15 +46,28 @@ namespace Festplattenwarner
 
         public static string Settings(AppSettings settings)
         {
-            return Write(PropertiesOf(settings), true);
+            return Properties(settings, true);
+        }
+
+        public static AppSettings ReadSettings(string json)
+        {
+            return ReadProperties<AppSettings>(json);
+        }
+
+        /// <summary>
+        /// Writes every get/set property of an object; without indenting it stays on one line.
+        /// </summary>
+        public static string Properties(object source, bool indented)
+        {
+            return Write(source.GetType().GetProperties().Where(p => p.CanRead && p.CanWrite).ToDictionary(p => p.Name, p => p.GetValue(source)), indented);
         }
 
         /// <summary>
         /// Text that is not a JSON object throws; keys that are missing keep the defaults.
         /// </summary>
-        public static AppSettings ReadSettings(string json)
+        public static T ReadProperties<T>(string json) where T : new()
         {
-            return Fill(new AppSettings(), (Dictionary<string, object>)Parse(json));
+            return Fill(new T(), (Dictionary<string, object>)Parse(json));
         }
 
         public static string RuntimeStatus(bool trayVisible, bool mainVisible, string state)
@@ -122,11 +135,6 @@ namespace Festplattenwarner
             return node is List<object> list ? list.Select(v => Find(v, name)).FirstOrDefault(v => v != null) : null;
         }
 
-        private static Dictionary<string, object> PropertiesOf(object source)
-        {
-            return source.GetType().GetProperties().Where(p => p.CanRead && p.CanWrite).ToDictionary(p => p.Name, p => p.GetValue(source));
-        }
-
         /// <summary>
         /// Sets each writable property whose key is present; a null never replaces a string, and a
         /// value of the wrong kind throws, which the callers treat as a corrupt file.
@@ -136,9 +144,10 @@ namespace Festplattenwarner
             foreach (var property in typeof(T).GetProperties().Where(p => p.CanRead && p.CanWrite))
             {
                 if (!values.TryGetValue(property.Name, out var value) || value == null) continue;
-                var type = property.PropertyType;
+                var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
                 object converted;
                 if (type == typeof(string)) converted = Text(value);
+                else if (type == typeof(List<string>)) converted = ((List<object>)value).Select(Text).ToList();
                 else if (type == typeof(bool)) converted = (bool)value;
                 else if (type == typeof(DateTime)) converted = DateTime.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 else converted = Convert.ChangeType((double)value, type, CultureInfo.InvariantCulture);
@@ -217,9 +226,10 @@ namespace Festplattenwarner
         }
 
         /// <summary>
-        /// Parses one JSON value that must fill the whole text; numbers become doubles.
+        /// Parses one JSON value that must fill the whole text: objects become
+        /// Dictionary&lt;string, object&gt;, arrays List&lt;object&gt;, numbers doubles.
         /// </summary>
-        private static object Parse(string json)
+        public static object Parse(string json)
         {
             int pos = 0;
             var value = ParseValue(json, ref pos);

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using Microsoft.Win32;
 using System.Reflection;
 using Xunit;
 
@@ -23,6 +25,54 @@ namespace Festplattenwarner.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "machine-registry"));
             return home;
+        }
+
+        /// <summary>
+        /// The repository's stubs folder, found upwards from the test assembly.
+        /// </summary>
+        public static string Stubs
+        {
+            get
+            {
+                var dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                return Path.Combine(dir, "stubs");
+            }
+        }
+
+        /// <summary>
+        /// Puts a fresh copy of the Hard Disk Sentinel stand-in in a temporary folder and registers
+        /// it through an uninstall entry in the emulated HKLM; null removes the entry.
+        /// </summary>
+        public static string RegisterHardDiskSentinel(bool register)
+        {
+            const string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Hard Disk Sentinel";
+            Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            if (!register) return null;
+            var folder = Path.Combine(Home, "hds-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in Directory.GetFiles(Path.Combine(Stubs, "hdsentinel")))
+            {
+                var target = Path.Combine(folder, Path.GetFileName(file));
+                File.Copy(file, target);
+                File.SetLastWriteTime(target, DateTime.Now);
+            }
+            using (var entry = Registry.LocalMachine.CreateSubKey(key))
+            {
+                entry.SetValue("DisplayName", "Hard Disk Sentinel");
+                entry.SetValue("InstallLocation", folder);
+            }
+            return folder;
+        }
+
+        /// <summary>
+        /// PATH with the smartctl stand-in's folder in front, or without it.
+        /// </summary>
+        public static void UseSmartctl(bool available)
+        {
+            var folder = Path.Combine(Stubs, "smartctl");
+            var path = string.Join(":", (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Where(p => p != folder));
+            Environment.SetEnvironmentVariable("PATH", available ? folder + ":" + path : path);
         }
 
         public static string NewRoot()

@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Festplattenwarner.Tests
+{
+    public class SmartReportServiceTests : IDisposable
+    {
+        private readonly Logger logger = new Logger();
+
+        public SmartReportServiceTests()
+        {
+            TestData.NewRoot();
+            TestData.RegisterHardDiskSentinel(false);
+            TestData.UseSmartctl(true);
+        }
+
+        public void Dispose()
+        {
+            TestData.RegisterHardDiskSentinel(false);
+            TestData.UseSmartctl(false);
+        }
+
+        [Fact]
+        public void HardDiskSentinelComesFirst()
+        {
+            var folder = TestData.RegisterHardDiskSentinel(true);
+            var result = SmartReportService.CheckHealth(logger, new AppSettings());
+
+            Assert.Equal(new[] { "HDS: Example SATA HDD 2TB EXHDD-2T-0001", "HDS: Example NVMe SSD 1TB EXNVME-1T-0002" }, result.Devices.Select(d => d.DeviceSpec));
+            Assert.StartsWith("Hard Disk Sentinel XML", result.ProviderName);
+            Assert.Equal(Path.Combine(folder, "HDSentinel.xml"), result.ProviderDetail);
+            Assert.Equal(21450, result.Devices[0].PowerOnHours);
+            var warning = Assert.Single(result.Warnings);
+            Assert.Contains("SMART HDS: Example NVMe SSD 1TB EXNVME-1T-0002: Temperature C 58", warning);
+            Assert.Equal(2, SmartReportService.CheckHardDiskSentinelOnly(logger, new AppSettings()).Devices.Count);
+        }
+
+        [Fact]
+        public void SmartctlGivesBothDisksAndThePendingWarningAtItsThreshold()
+        {
+            var result = SmartReportService.CheckHealth(logger, new AppSettings { SmartPendingSectorWarning = 8 });
+
+            Assert.True(result.SmartctlFound);
+            Assert.Equal("smartctl", result.ProviderName);
+            Assert.Equal(new[] { "/dev/sda", "/dev/sdb" }, result.Devices.Select(d => d.DeviceSpec));
+            var sata = result.Devices[0];
+            Assert.Equal(0, sata.PhysicalDriveIndex);
+            Assert.Equal(8, sata.PendingSectors);
+            Assert.Equal(38, sata.TemperatureC);
+            Assert.Contains("Current_Pending_Sector", sata.RawAttributes);
+            var nvme = result.Devices[1];
+            Assert.Equal(1, nvme.PhysicalDriveIndex);
+            Assert.Equal(3, nvme.WearPercent);
+            Assert.Equal(100, nvme.AvailableSparePercent);
+            Assert.Equal(0, nvme.MediaErrors);
+            Assert.Equal(new[] { "SMART /dev/sda: Pending sectors 8 (threshold 8)." }, result.Warnings);
+
+            Assert.Empty(SmartReportService.CheckHealth(logger, new AppSettings { SmartPendingSectorWarning = 9 }).Warnings);
+            Assert.Empty(SmartReportService.CheckHealth(logger, new AppSettings { SmartPendingSectorWarning = 0 }).Warnings);
+            var german = SmartReportService.CheckHealth(logger, new AppSettings { Language = "de", SmartAvailableSpareWarningPercent = 100, SmartPendingSectorWarning = 0 }).Warnings;
+            Assert.Equal(new[] { "SMART /dev/sdb: Verfuegbare Reserve % 100 (Grenzwert 100)." }, german);
+        }
+
+        [Fact]
+        public void ADiskThatCannotBeOpenedReportsAccessDenied()
+        {
+            var disks = Path.Combine(TestData.Home, "disks-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(disks);
+            File.WriteAllText(Path.Combine(disks, "sda.json"), "{\"type\":\"sat\",\"protocol\":\"ATA\",\"open_error\":\"Permission denied\"}");
+            Environment.SetEnvironmentVariable("SMARTCTL_STUB_DISKS", disks);
+            try
+            {
+                var result = SmartReportService.CheckHealth(logger, new AppSettings());
+                Assert.True(result.AccessDenied);
+                Assert.Empty(result.Devices);
+                Assert.Contains("Permission denied", result.LastError);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SMARTCTL_STUB_DISKS", null);
+            }
+        }
+
+        [Fact]
+        public void HistoryDiagnosticsAndReportAreStoredAndReadBack()
+        {
+            Assert.Empty(SmartReportService.ReadHistory());
+            Assert.Empty(SmartReportService.ReadDiagnostics().Devices);
+
+            var first = SmartReportService.CheckHealth(logger, new AppSettings());
+            SmartReportService.CheckHealth(logger, new AppSettings());
+            var history = SmartReportService.ReadHistory();
+            Assert.Equal(4, history.Count);
+            Assert.Equal(first.Devices[0].CheckedAt, history[0].CheckedAt);
+            Assert.Equal(8, history[0].PendingSectors);
+            Assert.Null(history[0].WearPercent);
+            Assert.NotSame(history, SmartReportService.ReadHistory());
+
+            var diagnostics = SmartReportService.ReadDiagnostics();
+            Assert.True(diagnostics.SmartctlFound);
+            Assert.EndsWith("smartctl.exe", diagnostics.SmartctlPath);
+            Assert.Equal("smartctl", diagnostics.ProviderName);
+            Assert.Equal(new[] { "/dev/sda", "/dev/sdb" }, diagnostics.Devices);
+            Assert.Contains("smartctl", diagnostics.LastSuccess);
+
+            SettingsStore.Save(new AppSettings { Language = "en" }, logger, "test");
+            var report = File.ReadAllText(SmartReportService.CreateReport(logger));
+            Assert.Contains("/dev/sda", report);
+            Assert.Contains("/dev/sdb", report);
+            Assert.Contains("Pending sectors 8", report);
+        }
+
+        [Fact]
+        public void WithoutSmartctlThereIsNoDevice()
+        {
+            TestData.UseSmartctl(false);
+            var result = SmartReportService.CheckHealth(logger, new AppSettings());
+            Assert.False(result.SmartctlFound);
+            Assert.False(SmartReportService.IsSmartctlAvailable());
+            Assert.Empty(result.Devices);
+        }
+    }
+}
