@@ -706,7 +706,7 @@ internal static class DriveClassifier
     /// first. Matching ignores case and checks substrings of the device target, the volume label
     /// and the drive name.
     /// </summary>
-    private static string CloudProviderFromText(string value)
+    internal static string CloudProviderFromText(string value)
     {
         value = (value ?? "").Trim();
         if (value.Length == 0) return "";

@@ -17,13 +17,17 @@ namespace Festplattenwarner.Tests
     {
         public static readonly string Home = CreateHome();
 
+        /// <summary>
+        /// test.runsettings starts the test host with HOME under /tmp/festplattenwarner-tests; it is
+        /// emptied once per run.
+        /// </summary>
         private static string CreateHome()
         {
-            var home = Path.Combine(Path.GetTempPath(), "fpw-home-" + Guid.NewGuid().ToString("N"));
+            var home = Environment.GetEnvironmentVariable("HOME");
+            if (!home.StartsWith("/tmp/festplattenwarner-tests/")) throw new InvalidOperationException("Run the tests with tests/test.runsettings");
+            var parent = Path.GetDirectoryName(home);
+            if (Directory.Exists(parent)) Directory.Delete(parent, true);
             Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "machine-registry"));
             return home;
         }
 
