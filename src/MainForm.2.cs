@@ -90,12 +90,12 @@ namespace Festplattenwarner
 
         private TrayMenuCommand TrayItem(ToolStripMenuItem item, string toolTip = null)
         {
-            return TrayAction(item.Text, string.IsNullOrWhiteSpace(toolTip) ? item.ToolTipText : toolTip, item.PerformClick, item.Visible, item.Enabled);
+            return TrayAction(item.Text, string.IsNullOrWhiteSpace(toolTip) ? item.ToolTipText : toolTip, item.PerformClick, item.Available, item.Enabled);
         }
 
         private TrayMenuCommand TrayToggle(ToolStripMenuItem item, string toolTip = null)
         {
-            return TrayAction(item.Text, string.IsNullOrWhiteSpace(toolTip) ? item.ToolTipText : toolTip, item.PerformClick, item.Visible, item.Enabled, item.Checked, false, false, true);
+            return TrayAction(item.Text, string.IsNullOrWhiteSpace(toolTip) ? item.ToolTipText : toolTip, item.PerformClick, item.Available, item.Enabled, item.Checked, false, false, true);
         }
 
         private TrayMenuCommand TrayAction(string text, string toolTip, Action action, bool visible = true, bool enabled = true, bool isChecked = false, bool isPrimary = false, bool isDanger = false, bool isToggle = false)

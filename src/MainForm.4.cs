@@ -350,7 +350,7 @@ namespace Festplattenwarner
         {
             externalDriveNote = "";
             var externalRecords = snapshot.Records
-                .Where(delegate(PartitionRecord record) { return record.IsExternalDrive; })
+                .Where(delegate(PartitionRecord record) { return record.IsExternalPhysical; })
                 .OrderBy(delegate(PartitionRecord record) { return record.Drive; }, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             bool profileChanged = false;

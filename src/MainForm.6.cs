@@ -141,7 +141,7 @@ namespace Festplattenwarner
         {
             DateTime origin = points[0].CheckedAt;
             List<double> x = points.Select(p => (p.CheckedAt - origin).TotalDays).ToList();
-            List<double> y = points.Select(p => (double)p.Celsius).ToList();
+            List<double> y = points.Select(p => (double)p.TemperatureC).ToList();
             double avgX = x.Average();
             double avgY = y.Average();
             double denominator = x.Sum(v => Math.Pow(v - avgX, 2));

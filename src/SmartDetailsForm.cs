@@ -551,7 +551,7 @@ namespace Festplattenwarner
         /// width that is not a whole number are skipped. Widths use the invariant culture to match
         /// SaveColumnWidthsNow.
         /// </summary>
-        private static Dictionary<string, int> ParseColumnWidths(string text)
+        internal static Dictionary<string, int> ParseColumnWidths(string text)
         {
             Dictionary<string, int> result = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (string item in (text ?? "").Split(new[] { ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))

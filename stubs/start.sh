@@ -1,0 +1,32 @@
+#!/usr/bin/env bash
+# Start script for Festplattenwarner under Mono with the stand-ins of this folder (see README):
+# the Windows API library (dllmap in the built Festplattenwarner.exe.config), smartctl.exe on
+# PATH, the Hard Disk Sentinel folder registered in the emulated HKLM under MONO_REGISTRY_PATH.
+# It runs the built program with the switches given, on the current DISPLAY, or under xvfb-run
+# where there is none. Build first with: dotnet build Festplattenwarner.csproj
+set -euo pipefail
+stubs="$(cd "$(dirname "$0")" && pwd)"
+exe="${FESTPLATTENWARNER_EXE:-$stubs/../bin/Debug/net48/Festplattenwarner.exe}"
+state="${FESTPLATTENWARNER_STUB_STATE:-$HOME/.local/share/festplattenwarner-stubs}"
+export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$state/machine-registry}"
+
+# Registers a stand-in program folder through an uninstall entry in the emulated HKLM.
+register() {
+    local key="$MONO_REGISTRY_PATH/LocalMachine/software/microsoft/windows/currentversion/uninstall/$(echo "$1" | tr 'A-Z' 'a-z')"
+    mkdir -p "$key"
+    printf '<values>\n<value name="DisplayName"\ntype="string">%s</value>\n<value name="InstallLocation"\ntype="string">%s</value>\n</values>\n' "$1" "$2" > "$key/values.xml"
+}
+
+# Hard Disk Sentinel: a copy of the stand-in folder whose status file is written fresh now,
+# since the app reads only status files younger than 48 hours.
+mkdir -p "$state/hdsentinel"
+cp "$stubs/hdsentinel/HDSentinel.exe" "$stubs/hdsentinel/HDSentinel.xml" "$state/hdsentinel/"
+touch "$state/hdsentinel/HDSentinel.xml"
+register "Hard Disk Sentinel" "$state/hdsentinel"
+
+export PATH="$stubs/smartctl:$PATH"
+
+if [ -z "${DISPLAY:-}" ]; then
+    exec xvfb-run -a mono "$exe" "$@"
+fi
+exec mono "$exe" "$@"
