@@ -58,10 +58,10 @@ namespace Festplattenwarner
             var sb = new StringBuilder();
             sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{0}\" height=\"{1}\" viewBox=\"0 0 {0} {1}\">", width, height));
             sb.AppendLine("<rect width=\"100%\" height=\"100%\" fill=\"#fff\"/>");
-            sb.AppendLine(Text(12, 22, Title(), "#232b35", 14));
+            sb.AppendLine(SvgText(12, 22, Title(), "#232b35", 14));
             if (History.Count == 0)
             {
-                sb.AppendLine(Text(plot.Left, plot.Top + plot.Height / 2, I18n.T(Language, "SmartNoData"), "#52606e", 13));
+                sb.AppendLine(SvgText(plot.Left, plot.Top + plot.Height / 2, I18n.T(Language, "SmartNoData"), "#52606e", 13));
             }
             else
             {
@@ -70,7 +70,7 @@ namespace Festplattenwarner
                 {
                     float y = LevelY(plot, level);
                     sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<line x1=\"{0}\" y1=\"{1:0.#}\" x2=\"{2}\" y2=\"{1:0.#}\" stroke=\"#e1e7ee\"/>", plot.Left, y, plot.Right));
-                    sb.AppendLine(Text(8, y + 4, level + "%/C", "#667484", 11));
+                    sb.AppendLine(SvgText(8, y + 4, level + "%/C", "#667484", 11));
                 }
                 float warnY = LevelY(plot, Settings.SmartTemperatureWarningC);
                 sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<line x1=\"{0}\" y1=\"{1:0.#}\" x2=\"{2}\" y2=\"{1:0.#}\" stroke=\"#d44b3c\" stroke-dasharray=\"6 4\"/>", plot.Left, warnY, plot.Right));
@@ -82,11 +82,11 @@ namespace Festplattenwarner
                     {
                         sb.AppendLine(string.Format("<polyline points=\"{0}\" fill=\"none\" stroke=\"{1}\" stroke-width=\"2.2\"/>", string.Join(" ", series.Points.Select(p => p.X.ToString("0.##", CultureInfo.InvariantCulture) + "," + p.Y.ToString("0.##", CultureInfo.InvariantCulture))), color));
                     }
-                    sb.AppendLine(Text(legendX, plot.Top - 8, series.Label, color, 12));
+                    sb.AppendLine(SvgText(legendX, plot.Top - 8, series.Label, color, 12));
                     legendX += 90;
                 }
-                sb.AppendLine(Text(plot.Left, plot.Bottom + 18, History.First().CheckedAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "#667484", 11));
-                sb.AppendLine(Text(plot.Right - 70, plot.Bottom + 18, History.Last().CheckedAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "#667484", 11));
+                sb.AppendLine(SvgText(plot.Left, plot.Bottom + 18, History.First().CheckedAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "#667484", 11));
+                sb.AppendLine(SvgText(plot.Right - 70, plot.Bottom + 18, History.Last().CheckedAt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "#667484", 11));
             }
             sb.AppendLine("</svg>");
             return sb.ToString();
@@ -193,7 +193,7 @@ namespace Festplattenwarner
             return series;
         }
 
-        private static string Text(float x, float y, string text, string color, int size)
+        private static string SvgText(float x, float y, string text, string color, int size)
         {
             return string.Format(CultureInfo.InvariantCulture, "<text x=\"{0:0.#}\" y=\"{1:0.#}\" font-family=\"Segoe UI, Arial, sans-serif\" font-size=\"{2}\" fill=\"{3}\">{4}</text>", x, y, size, color, WebUtility.HtmlEncode(text));
         }
