@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Start script for Festplattenwarner under Mono with the stand-ins of this folder (see README):
-# the Windows API library (dllmap in the built Festplattenwarner.exe.config), smartctl.exe on
-# PATH, the Hard Disk Sentinel folder registered in the emulated HKLM under MONO_REGISTRY_PATH.
+# the Windows API library (dllmap in the built Festplattenwarner.exe.config), smartctl.exe and
+# winget.exe on PATH, the Hard Disk Sentinel and WinDirStat folders registered in the emulated
+# HKLM under MONO_REGISTRY_PATH. The program folders are copies in the state folder, where they
+# record their calls.
 # It runs the built program with the switches given, on the current DISPLAY, or under xvfb-run
 # where there is none. Build first with: dotnet build Festplattenwarner.csproj
 set -euo pipefail
@@ -17,14 +19,18 @@ register() {
     printf '<values>\n<value name="DisplayName"\ntype="string">%s</value>\n<value name="InstallLocation"\ntype="string">%s</value>\n</values>\n' "$1" "$2" > "$key/values.xml"
 }
 
-# Hard Disk Sentinel: a copy of the stand-in folder whose status file is written fresh now,
-# since the app reads only status files younger than 48 hours.
-mkdir -p "$state/hdsentinel"
-cp "$stubs/hdsentinel/HDSentinel.exe" "$stubs/hdsentinel/HDSentinel.xml" "$state/hdsentinel/"
+for tool in hdsentinel windirstat winget; do
+    mkdir -p "$state/$tool"
+    cp -p "$stubs/$tool/"*.exe "$state/$tool/"
+done
+# The Hard Disk Sentinel status file is written fresh now, since the app reads only status files
+# younger than 48 hours.
+cp "$stubs/hdsentinel/HDSentinel.xml" "$state/hdsentinel/"
 touch "$state/hdsentinel/HDSentinel.xml"
 register "Hard Disk Sentinel" "$state/hdsentinel"
+register "WinDirStat" "$state/windirstat"
 
-export PATH="$stubs/smartctl:$PATH"
+export PATH="$stubs/smartctl:$state/winget:$PATH"
 
 if [ -z "${DISPLAY:-}" ]; then
     exec xvfb-run -a mono "$exe" "$@"

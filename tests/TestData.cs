@@ -46,25 +46,40 @@ namespace Festplattenwarner.Tests
 
         /// <summary>
         /// Puts a fresh copy of the Hard Disk Sentinel stand-in in a temporary folder and registers
-        /// it through an uninstall entry in the emulated HKLM; null removes the entry.
+        /// it through an uninstall entry in the emulated HKLM; false removes the entry.
         /// </summary>
         public static string RegisterHardDiskSentinel(bool register)
         {
-            const string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Hard Disk Sentinel";
+            return Register("Hard Disk Sentinel", "hdsentinel", register);
+        }
+
+        /// <summary>
+        /// Registers a copy of a stand-in program folder of stubs/ under the display name, as an
+        /// installer would; file times are set to now.
+        /// </summary>
+        public static string Register(string displayName, string stubFolder, bool register = true)
+        {
+            var key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + displayName;
             Registry.LocalMachine.DeleteSubKeyTree(key, false);
             if (!register) return null;
-            var folder = Path.Combine(Home, "hds-" + Guid.NewGuid().ToString("N"));
+            var folder = CopyStub(stubFolder);
+            using (var entry = Registry.LocalMachine.CreateSubKey(key))
+            {
+                entry.SetValue("DisplayName", displayName);
+                entry.SetValue("InstallLocation", folder);
+            }
+            return folder;
+        }
+
+        public static string CopyStub(string stubFolder)
+        {
+            var folder = Path.Combine(Home, stubFolder + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            foreach (var file in Directory.GetFiles(Path.Combine(Stubs, "hdsentinel")))
+            foreach (var file in Directory.GetFiles(Path.Combine(Stubs, stubFolder)))
             {
                 var target = Path.Combine(folder, Path.GetFileName(file));
                 File.Copy(file, target);
                 File.SetLastWriteTime(target, DateTime.Now);
-            }
-            using (var entry = Registry.LocalMachine.CreateSubKey(key))
-            {
-                entry.SetValue("DisplayName", "Hard Disk Sentinel");
-                entry.SetValue("InstallLocation", folder);
             }
             return folder;
         }
