@@ -115,7 +115,6 @@ namespace Festplattenwarner
         private bool updateNoticeShowing;
         private bool allowExit;
         private bool trayEventsAttached;
-        private bool startupHidden;
         private bool applyingGridColumnWidths;
         private bool applyingSplits;
         private string externalDriveNote = "";
@@ -148,6 +147,7 @@ namespace Festplattenwarner
             Size = new Size(1400, 860);
             Font = new Font("Segoe UI", 9F);
             BackColor = Color.FromArgb(244, 247, 250);
+            if (startMinimized) WindowState = FormWindowState.Minimized;
 
             // The first check is due at once; the startup timer runs the first heartbeat soon
             // after the message loop starts, the heartbeat timer every later one.
@@ -195,18 +195,13 @@ namespace Festplattenwarner
         }
 
         /// <summary>
-        /// A start with --minimized or --autostart keeps the window hidden when the message loop
-        /// first shows it, but its handle is created, so tray actions can post to it.
+        /// A start with --minimized or --autostart opens minimised and goes straight to the tray
+        /// once the window exists, so its handle is there for the tray actions that post to it.
         /// </summary>
-        protected override void SetVisibleCore(bool value)
+        protected override void OnLoad(EventArgs e)
         {
-            if (value && startMinimized && !startupHidden)
-            {
-                startupHidden = true;
-                if (!IsHandleCreated) CreateHandle();
-                value = false;
-            }
-            base.SetVisibleCore(value);
+            base.OnLoad(e);
+            if (startMinimized) BeginInvoke(new Action(() => HideToTray(false)));
         }
 
         protected override void OnResize(EventArgs e)
