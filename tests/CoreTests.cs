@@ -94,5 +94,44 @@ namespace Festplattenwarner.Tests
             Assert.Equal("Space", warning.Category);
             Assert.True(File.Exists(Path.Combine(RuntimePaths.Root, "warnings-state.json")));
         }
+
+        [Fact]
+        public void SingleValuesAreReadFromAnyJsonText()
+        {
+            const string json = "{\"Text\": \"C:\\\\Daten \\\"neu\\\"\\n\\u00e4\\/x\", \"Score\": 85, \"IsActive\": true, \"Size\": 1.5e3, \"nested\": {\"setup_size\": 123456789012}}";
+            Assert.Equal("C:\\Daten \"neu\"\n\u00e4/x", SimpleJson.GetString(json, "Text", ""));
+            Assert.Equal(85, SimpleJson.GetInt(json, "Score", 0));
+            Assert.True(SimpleJson.GetBool(json, "IsActive", false));
+            Assert.Equal("true", SimpleJson.GetString(json, "IsActive", ""));
+            Assert.Equal(1500.0, SimpleJson.GetDouble(json, "Size", 0));
+            Assert.Equal(123456789012L, SimpleJson.GetLong(json, "setup_size", 0));
+            Assert.Equal(7, SimpleJson.GetInt(json, "Missing", 7));
+            Assert.Equal(7, SimpleJson.GetInt(json, "Text", 7));
+            Assert.Equal("fallback", SimpleJson.GetString("{ broken", "Text", "fallback"));
+            Assert.Null(SimpleJson.ReadHistory("[1, 2]"));
+        }
+
+        [Fact]
+        public void RoundedShapesFitBarsOfAnyWidth()
+        {
+            using (var bitmap = new System.Drawing.Bitmap(20, 20))
+            using (var g = System.Drawing.Graphics.FromImage(bitmap))
+            {
+                GraphicsExtensions.FillRoundedRectangle(g, System.Drawing.Brushes.Red, new System.Drawing.Rectangle(2, 2, 1, 10), 4);
+                GraphicsExtensions.DrawRoundedRectangle(g, System.Drawing.Pens.Blue, new System.Drawing.Rectangle(5, 2, 0, 10), 4);
+                GraphicsExtensions.FillRoundedRectangle(g, System.Drawing.Brushes.Red, new System.Drawing.Rectangle(8, 2, 10, 10), 4);
+                Assert.Equal(System.Drawing.Color.Red.ToArgb(), bitmap.GetPixel(2, 6).ToArgb());
+                Assert.Equal(System.Drawing.Color.Red.ToArgb(), bitmap.GetPixel(13, 7).ToArgb());
+                Assert.Equal(0, bitmap.GetPixel(8, 2).A);
+            }
+        }
+
+        [Fact]
+        public void TheDriveTargetIsTheDeviceMountedThere()
+        {
+            var root = File.ReadAllLines("/proc/self/mounts").Select(l => l.Split(' ')).Last(f => f[1] == "/")[0];
+            var queryTarget = typeof(DriveClassifier).GetMethod("QueryTarget", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.Equal(root, queryTarget.Invoke(null, new object[] { "/" }));
+        }
     }
 }
