@@ -459,29 +459,8 @@ namespace Festplattenwarner
 
         private void BuildGrid()
         {
-            grid = new DataGridView
-            {
-                Dock = DockStyle.Fill,
-                AllowUserToAddRows = false,
-                AllowUserToDeleteRows = false,
-                AllowUserToOrderColumns = true,
-                AllowUserToResizeRows = false,
-                ReadOnly = true,
-                MultiSelect = true,
-                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-                RowHeadersVisible = false,
-                BackgroundColor = Color.White,
-                BorderStyle = BorderStyle.FixedSingle,
-                EnableHeadersVisualStyles = false,
-                ColumnHeadersHeight = 44,
-                ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
-            };
-            grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(230, 235, 241);
-            grid.ColumnHeadersDefaultCellStyle.ForeColor = Color.FromArgb(35, 43, 53);
-            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(203, 225, 236);
-            grid.DefaultCellStyle.SelectionForeColor = Color.FromArgb(20, 30, 40);
-            grid.RowTemplate.Height = 22;
+            grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToOrderColumns = true, MultiSelect = true };
+            TableSnapshotForm.StyleGrid(grid);
             // The order is the value order of UpdateGrid's Rows.Add.
             AddGridColumn("Drive", Tr("Partition"), 74, "TipDrive", false);
             AddGridColumn("Label", "Name", 150, "TipName", false);
@@ -670,23 +649,8 @@ namespace Festplattenwarner
         /// </summary>
         private DataGridView BuildCloudFoldersGrid(bool compact)
         {
-            var table = new DataGridView
-            {
-                AllowUserToAddRows = false,
-                AllowUserToDeleteRows = false,
-                AllowUserToResizeRows = false,
-                ReadOnly = true,
-                MultiSelect = false,
-                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-                RowHeadersVisible = false,
-                BackgroundColor = Color.White,
-                BorderStyle = BorderStyle.FixedSingle,
-                EnableHeadersVisualStyles = false,
-            };
-            table.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(230, 235, 241);
-            table.DefaultCellStyle.SelectionBackColor = Color.FromArgb(203, 225, 236);
-            table.DefaultCellStyle.SelectionForeColor = Color.FromArgb(20, 30, 40);
-            table.RowTemplate.Height = 22;
+            var table = new DataGridView { MultiSelect = false };
+            TableSnapshotForm.StyleGrid(table);
             var definitions = CloudFolderTableColumns().ToDictionary(c => c.Name);
             var names = compact
                 ? new[] { "Provider", "Folder", "Status" }

@@ -319,7 +319,7 @@ namespace Festplattenwarner
                 {
                     CheckedAt = DateTime.Now,
                     ScanDurationMs = (int)watch.ElapsedMilliseconds,
-                    SmartctlFound = result.SmartctlFound || smartctl.Length > 0,
+                    SmartctlFound = smartctl.Length > 0,
                     SmartctlPath = smartctl,
                     LastError = result.LastError,
                     LastSuccess = result.Devices.Count > 0 ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + result.ProviderName : previous.LastSuccess,

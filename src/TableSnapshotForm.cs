@@ -99,25 +99,9 @@ namespace Festplattenwarner
         private void BuildGrid(List<TableSnapshotColumn> columns)
         {
             grid.Dock = DockStyle.Fill;
-            grid.AllowUserToAddRows = false;
-            grid.AllowUserToDeleteRows = false;
             grid.AllowUserToOrderColumns = true;
-            grid.AllowUserToResizeRows = false;
-            grid.ReadOnly = true;
             grid.MultiSelect = false;
-            grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            grid.RowHeadersVisible = false;
-            grid.BackgroundColor = Color.White;
-            grid.BorderStyle = BorderStyle.FixedSingle;
-            grid.EnableHeadersVisualStyles = false;
-            grid.ColumnHeadersHeight = 44;
-            grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-            grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(230, 235, 241);
-            grid.ColumnHeadersDefaultCellStyle.ForeColor = Color.FromArgb(35, 43, 53);
-            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(203, 225, 236);
-            grid.DefaultCellStyle.SelectionForeColor = Color.FromArgb(20, 30, 40);
-            grid.RowTemplate.Height = 22;
+            StyleGrid(grid);
             foreach (var snapshotColumn in columns)
             {
                 var column = grid.Columns[grid.Columns.Add(snapshotColumn.Name, snapshotColumn.Header)];
@@ -132,6 +116,31 @@ namespace Festplattenwarner
             {
                 if (e.RowIndex >= 0 && grid.Rows[e.RowIndex].Tag is TableSnapshotRow row) openPath?.Invoke(row.OpenPath);
             };
+        }
+
+        /// <summary>
+        /// The look of the read-only grids: no new-row line or row headers, whole-row selection,
+        /// two-line headers 44 px high and the usual colours.
+        /// </summary>
+        internal static void StyleGrid(DataGridView grid)
+        {
+            grid.AllowUserToAddRows = false;
+            grid.AllowUserToDeleteRows = false;
+            grid.AllowUserToResizeRows = false;
+            grid.ReadOnly = true;
+            grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            grid.RowHeadersVisible = false;
+            grid.BackgroundColor = Color.White;
+            grid.BorderStyle = BorderStyle.FixedSingle;
+            grid.EnableHeadersVisualStyles = false;
+            grid.ColumnHeadersHeight = 44;
+            grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+            grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(230, 235, 241);
+            grid.ColumnHeadersDefaultCellStyle.ForeColor = Color.FromArgb(35, 43, 53);
+            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(203, 225, 236);
+            grid.DefaultCellStyle.SelectionForeColor = Color.FromArgb(20, 30, 40);
+            grid.RowTemplate.Height = 22;
         }
 
         /// <summary>
