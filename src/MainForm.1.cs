@@ -418,7 +418,7 @@ namespace Festplattenwarner
             AddChartToolButton("JPG", "JPG: " + Tr("ExportChart"), () => ExportChartQuick(".jpg"));
             AddChartToolButton("BMP", "BMP: " + Tr("ExportChart"), () => ExportChartQuick(".bmp"));
             AddChartToolButton("SVG", "SVG: " + Tr("ExportChart"), () => ExportChartQuick(".svg"));
-            AddChartToolButton("Copy", Tr("CopyChart"), CopyChart);
+            AddChartToolButton("\u2750", Tr("CopyChart"), CopyChart);
             chartScroll.Controls.Add(chartTools);
             chartScroll.Controls.Add(chart);
             chartScroll.Resize += (_, _) => UpdateChartBoxSize();
