@@ -257,7 +257,7 @@ namespace Festplattenwarner
             dialog.Activate();
         }
 
-        private static string SmartDeviceMenuText(SmartDeviceSnapshot device)
+        internal static string SmartDeviceMenuText(SmartDeviceSnapshot device)
         {
             var parts = new List<string>();
             if (device.PhysicalDriveIndex.HasValue)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -32,7 +31,7 @@ namespace Festplattenwarner
             Controls.Add(new Label { Text = string.Format(I18n.T(language, "SelectSmartDevice"), record.DisplayName), Location = new Point(16, 14), Size = new Size(528, 22), ForeColor = Color.FromArgb(35, 43, 53) });
             list.Location = new Point(16, 40);
             list.Size = new Size(528, 200);
-            list.Items.AddRange(this.devices.Select(DeviceText).Cast<object>().ToArray());
+            list.Items.AddRange(this.devices.Select(MainForm.SmartDeviceMenuText).Cast<object>().ToArray());
             Controls.Add(list);
 
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(356, 256), Size = new Size(92, 30), Enabled = false };
@@ -52,15 +51,5 @@ namespace Festplattenwarner
         }
 
         public SmartDeviceSnapshot SelectedDevice => list.SelectedIndex >= 0 ? devices[list.SelectedIndex] : null;
-
-        private static string DeviceText(SmartDeviceSnapshot device)
-        {
-            var parts = new List<string>();
-            if (device.PhysicalDriveIndex.HasValue) parts.Add("Disk #" + device.PhysicalDriveIndex.Value.ToString(CultureInfo.InvariantCulture));
-            parts.Add(device.SourceId);
-            parts.Add(device.DeviceSpec.Replace("HDS: ", "").Trim());
-            parts.Add(device.Interface);
-            return string.Join(" | ", parts.Where(p => !string.IsNullOrWhiteSpace(p)));
-        }
     }
 }
