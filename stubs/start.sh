@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Start script for Festplattenwarner under Mono with the stand-ins of this folder (see README):
 # the Windows API library (dllmap in the built Festplattenwarner.exe.config), smartctl.exe and
-# winget.exe on PATH, the Hard Disk Sentinel and WinDirStat folders registered in the emulated
-# HKLM under MONO_REGISTRY_PATH. The program folders are copies in the state folder, where they
+# winget.exe on PATH, the WMI stand-in on MONO_PATH, the Hard Disk Sentinel and WinDirStat folders
+# registered in the emulated HKLM under MONO_REGISTRY_PATH. The program folders are copies in the state folder, where they
 # record their calls.
 # It runs the built program with the switches given, on the current DISPLAY, or under xvfb-run
 # where there is none. Build first with: dotnet build Festplattenwarner.csproj
@@ -31,6 +31,8 @@ register "Hard Disk Sentinel" "$state/hdsentinel"
 register "WinDirStat" "$state/windirstat"
 
 export PATH="$stubs/smartctl:$state/winget:$PATH"
+# The WMI stand-in built beside the program (wmi/System.Management.dll) is loaded instead of Mono's.
+export MONO_PATH="$(dirname "$exe")/wmi${MONO_PATH:+:$MONO_PATH}"
 
 if [ -z "${DISPLAY:-}" ]; then
     exec xvfb-run -a mono "$exe" "$@"

@@ -21,6 +21,11 @@ namespace Festplattenwarner.Tests
             {
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), Path.Combine(folder, name));
             }
+            Directory.CreateDirectory(Path.Combine(folder, "wmi"));
+            foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wmi")))
+            {
+                File.Copy(file, Path.Combine(folder, "wmi", Path.GetFileName(file)));
+            }
         }
 
         private (int exitCode, string output) Run(string arguments, string language = "C.UTF-8")
@@ -82,6 +87,28 @@ namespace Festplattenwarner.Tests
             Assert.Contains("/: Only", File.ReadAllText(Data("warnings-state.json")));
             Assert.Contains("\"Drive\": \"/\"", File.ReadAllText(Path.Combine(Data("snapshots"), "partitionen.json")));
             Assert.Contains("EXHDD-2T-0001", File.ReadAllText(Path.Combine(Data("snapshots"), "smart-werte.csv")));
+        }
+
+        [Fact]
+        public void CheckOnceTakesPhysicalDiskConnectionAndPortFromWmi()
+        {
+            WriteSettings(new AppSettings { Language = "en", MinFreeGB = 0, MinFreePercent = 0, StartWithWindows = false });
+            var disks = Path.Combine(folder, "disks.json");
+            File.WriteAllText(disks, @"[{ ""Volume"": ""/"", ""Model"": ""Test USB Disk"", ""SerialNumber"": ""TUSB-1"", ""Index"": 3,
+                ""InterfaceType"": ""USB"", ""MediaType"": ""Removable Media"", ""PNPDeviceID"": ""USBSTOR\\DISK&VEN_TEST\\TUSB1&0"" }]");
+            Environment.SetEnvironmentVariable("WMI_STUB_DISKS", disks);
+            try
+            {
+                Assert.Equal(0, Run("--check-once").exitCode);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WMI_STUB_DISKS", null);
+            }
+            var snapshot = File.ReadAllText(Path.Combine(Data("snapshots"), "partitionen.json"));
+            Assert.Contains("\"PhysicalDevice\": \"Test USB Disk TUSB-1\"", snapshot);
+            Assert.Contains("\"Connection\": \"USB USBSTOR\"", snapshot);
+            Assert.Contains("\"Port\": \"USBSTOR TUSB1&0 TUSB-1\"", snapshot);
         }
 
         [Fact]
