@@ -29,6 +29,7 @@ namespace Festplattenwarner
         private readonly System.Windows.Forms.Timer blinkTimer = new System.Windows.Forms.Timer { Interval = 600 };
         private readonly System.Windows.Forms.Timer trayCloseTimer = new System.Windows.Forms.Timer { Interval = 60000 };
         private readonly System.Windows.Forms.Timer columnSaveTimer = new System.Windows.Forms.Timer { Interval = 900 };
+        private readonly System.Windows.Forms.Timer previewHideTimer = new System.Windows.Forms.Timer { Interval = 300 };
         private readonly Dictionary<string, string> smartChangeByDevice = new Dictionary<string, string>();
         private readonly Dictionary<string, int> gridDefaultWidths = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private readonly List<Button> cloudFilterExtraButtons = new List<Button>();
@@ -169,6 +170,15 @@ namespace Festplattenwarner
             updateTimer.Tick += async (_, _) => await CheckForUpdatesAsync(false);
             blinkTimer.Tick += (_, _) => BlinkSmartInstallNotice();
             columnSaveTimer.Tick += (_, _) => SaveGridColumnWidthsNow();
+            // After the pointer leaves a drive cell, an unpinned history preview stays while the
+            // pointer is on it (it opens 18 px off the pointer, so Pin is reached that way) and
+            // hides once the pointer has left both.
+            previewHideTimer.Tick += (_, _) =>
+            {
+                if (historyPreview != null && !historyPreview.IsDisposed && historyPreview.Bounds.Contains(Cursor.Position)) return;
+                previewHideTimer.Stop();
+                HideHistoryPreview();
+            };
             // The panel is rebuilt on every opening, so toggles and the warning count are current;
             // a menu left open closes by itself after a minute.
             trayMenu.Opening += (_, _) =>
@@ -413,7 +423,7 @@ namespace Festplattenwarner
             chart = new ChartPanel { Location = new Point(0, 0) };
             chart.ScaleModeChanged += OnChartScaleModeChanged;
             chart.SetData(currentResult, settings);
-            chartTools = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.White, Padding = Padding.Empty, Margin = Padding.Empty };
+            chartTools = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, BackColor = Color.White, Padding = Padding.Empty, Margin = Padding.Empty };
             AddChartToolButton("PNG", "PNG: " + Tr("ExportChart"), () => ExportChartQuick(".png"));
             AddChartToolButton("JPG", "JPG: " + Tr("ExportChart"), () => ExportChartQuick(".jpg"));
             AddChartToolButton("BMP", "BMP: " + Tr("ExportChart"), () => ExportChartQuick(".bmp"));
@@ -487,7 +497,8 @@ namespace Festplattenwarner
             grid.CellMouseLeave += (_, _) =>
             {
                 grid.Cursor = Cursors.Default;
-                HideHistoryPreview();
+                previewHideTimer.Stop();
+                previewHideTimer.Start();
             };
             grid.CellMouseDown += OnGridCellMouseDown;
             grid.SortCompare += OnGridSortCompare;

@@ -477,7 +477,7 @@ namespace Festplattenwarner
             DataGridView table = sender as DataGridView ?? cloudFoldersGrid;
             if (e.RowIndex < 0 || e.RowIndex >= table.Rows.Count)
             {
-                ShowCloudGridColumnMenu(table, e.ColumnIndex, e.Location);
+                ShowCloudGridColumnMenu(table, e.ColumnIndex, table.PointToClient(Cursor.Position));
                 return;
             }
 
@@ -488,7 +488,7 @@ namespace Festplattenwarner
             CloudFolderRecord folder = table.Rows[e.RowIndex].Tag as CloudFolderRecord;
             if (folder != null)
             {
-                ShowCloudFolderContextMenu(folder, e.Location, table);
+                ShowCloudFolderContextMenu(folder, table.PointToClient(Cursor.Position), table);
             }
         }
 

@@ -513,6 +513,7 @@ namespace Festplattenwarner
 
         private void ShowHistoryPreview(PartitionRecord record)
         {
+            previewHideTimer.Stop();
             // A pinned preview keeps its current drive and is not moved by hovering over other
             // cells.
             if (historyPreview != null && !historyPreview.IsDisposed && historyPreview.IsPinned)

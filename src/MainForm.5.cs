@@ -119,6 +119,7 @@ namespace Festplattenwarner
                     row.Cells["Label"].Style.ForeColor = Color.FromArgb(28, 100, 144);
                 }
             }
+            grid.ClearSelection();
         }
 
         private SmartDeviceSnapshot FindSmartDevice(PartitionRecord record)

@@ -76,7 +76,7 @@ namespace Festplattenwarner {
                     .Select(g => g.OrderBy(x => x.CheckedAt).Last()).ToList());
                 if (latest.Count == 0) { MessageBox.Show(Tr("SmartNoData"), Tr("SmartDetails"), MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 Directory.CreateDirectory(RuntimePaths.Reports);
-                var csvPath = Path.Combine(RuntimePaths.Reports, "smart-latest.csv");
+                var csvPath = Path.Combine(RuntimePaths.Root, "snapshots", "smart-werte.csv");
                 var jsonPath = Path.Combine(RuntimePaths.Root, "snapshots", "smart-werte.json");
                 var html = BuildAllSmartChartsHtml(latest, history, csvPath, jsonPath);
                 var path = Path.Combine(RuntimePaths.Reports, string.Format("Festplattenwarner-SMART-Grafiken-{0:yyyyMMdd-HHmmss}.html", DateTime.Now));

@@ -55,9 +55,6 @@ namespace Festplattenwarner
             info.ForeColor = smartctlMissing || smartAccessDenied ? Color.FromArgb(155, 58, 40) : Color.FromArgb(82, 93, 106);
             info.TextAlign = ContentAlignment.MiddleLeft;
             info.Text = BuildInfoText(smartctlMissing, smartAccessDenied);
-            // The right padding matches the 520 px button panel docked to the right, so the text
-            // never runs under the buttons.
-            info.Padding = new Padding(0, 0, 520, 0);
             infoHost.Controls.Add(info);
 
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 520, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, BackColor = Color.FromArgb(244, 247, 250) };

@@ -42,9 +42,10 @@ namespace Festplattenwarner
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
             root.Controls.Add(buttons, 0, 1);
 
-            // DialogResult OK closes the form when it is shown modally, and Enter triggers it
-            // through AcceptButton.
-            Button close = new Button { Text = de ? "Schließen" : "Close", Width = 110, Height = 30, DialogResult = DialogResult.OK };
+            // Close closes the form, shown modeless as it is, and Enter triggers it through
+            // AcceptButton.
+            Button close = new Button { Text = de ? "Schließen" : "Close", Width = 110, Height = 30 };
+            close.Click += (_, __) => Close();
             buttons.Controls.Add(close);
 
             Button copy = new Button { Text = de ? "Kopieren" : "Copy", Width = 110, Height = 30 };

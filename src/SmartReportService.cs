@@ -33,6 +33,7 @@ namespace Festplattenwarner
         {
             var watch = Stopwatch.StartNew();
             var result = ReadHardDiskSentinel(logger);
+            result.SmartctlFound = IsSmartctlAvailable();
             if (result.Devices.Count == 0)
             {
                 ReadSmartctl(result, logger);

@@ -225,6 +225,9 @@ namespace Festplattenwarner
             column.MinimumWidth = minWidth;
             column.SortMode = DataGridViewColumnSortMode.Automatic;
             column.Resizable = DataGridViewTriState.True;
+            // The column is in the grid before LinkBehavior and TrackVisitedState are set; Mono's
+            // setters reach the grid.
+            grid.Columns.Add(column);
             column.LinkBehavior = LinkBehavior.HoverUnderline;
             column.TrackVisitedState = false;
             column.DefaultCellStyle.Alignment = DataGridViewContentAlignment.TopLeft;
@@ -232,7 +235,6 @@ namespace Festplattenwarner
             column.HeaderCell.Style.WrapMode = DataGridViewTriState.True;
             column.ToolTipText = tip;
             column.HeaderCell.ToolTipText = tip;
-            grid.Columns.Add(column);
         }
 
         private void FillRows()

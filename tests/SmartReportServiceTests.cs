@@ -30,6 +30,7 @@ namespace Festplattenwarner.Tests
 
             Assert.Equal(new[] { "HDS: Example SATA HDD 2TB EXHDD-2T-0001", "HDS: Example NVMe SSD 1TB EXNVME-1T-0002" }, result.Devices.Select(d => d.DeviceSpec));
             Assert.StartsWith("Hard Disk Sentinel XML", result.ProviderName);
+            Assert.True(result.SmartctlFound);
             Assert.Equal(Path.Combine(folder, "HDSentinel.xml"), result.ProviderDetail);
             Assert.Equal(21450, result.Devices[0].PowerOnHours);
             var warning = Assert.Single(result.Warnings);

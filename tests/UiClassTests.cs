@@ -97,6 +97,19 @@ namespace Festplattenwarner.Tests
         }
 
         [Fact]
+        public void SmartRawDataShownModelessClosesWithClose()
+        {
+            using (var owner = new Form())
+            {
+                var form = new SmartRawDataForm("en", "/", new SmartDeviceSnapshot { DeviceSpec = "/dev/sda", RawAttributes = "197 Current_Pending_Sector 8" });
+                form.Show(owner);
+                Assert.Contains("197 Current_Pending_Sector 8", All<TextBox>(form).Single().Text);
+                All<Button>(form).Single(b => b.Text == "Close").PerformClick();
+                Assert.True(form.IsDisposed);
+            }
+        }
+
+        [Fact]
         public void SmartMappingDialogReturnsTheChosenDevice()
         {
             var devices = new List<SmartDeviceSnapshot>
