@@ -94,6 +94,20 @@ namespace Festplattenwarner.Tests
             Environment.SetEnvironmentVariable("PATH", available ? folder + ":" + path : path);
         }
 
+        /// <summary>
+        /// Bind-mounts a new empty folder onto itself (as root), so the scan lists it as a drive
+        /// beside "/", on which per-drive settings do not stick; false unmounts it.
+        /// </summary>
+        public static void Mount(string point, bool mount = true)
+        {
+            Directory.CreateDirectory(point);
+            using (var process = System.Diagnostics.Process.Start(mount ? "mount" : "umount", mount ? "--bind \"" + point + "\" \"" + point + "\"" : "\"" + point + "\""))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
         public static string NewRoot()
         {
             var root = Path.Combine(Home, "data-" + Guid.NewGuid().ToString("N"));
