@@ -101,9 +101,10 @@ namespace Festplattenwarner.Tests
         public static void Mount(string point, bool mount = true)
         {
             Directory.CreateDirectory(point);
-            using (var process = System.Diagnostics.Process.Start(mount ? "mount" : "umount", mount ? "--bind \"" + point + "\" \"" + point + "\"" : "\"" + point + "\""))
+            var arguments = (mount ? "--bind \"" + point + "\" " : "") + "\"" + point + "\"";
+            using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mount ? "mount" : "umount", arguments) { UseShellExecute = false }))
             {
-                process.WaitForExit();
+                Assert.True(process.WaitForExit(30000), "mount did not end");
                 Assert.Equal(0, process.ExitCode);
             }
         }
