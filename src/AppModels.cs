@@ -82,8 +82,9 @@ namespace Festplattenwarner
     }
 
     /// <summary>
-    /// Last observed placement of an external drive; IdentityKey ties it to an
-    /// ExternalDriveProfile, and PhysicalDriveIndex is null when no physical disk was matched.
+    /// Remembered placement of an external drive and when a check last saw it; IdentityKey ties
+    /// it to an ExternalDriveProfile, and PhysicalDriveIndex is null when no physical disk was
+    /// matched.
     /// </summary>
     internal sealed class KnownExternalDrive
     {
@@ -104,7 +105,7 @@ namespace Festplattenwarner
         public string PhysicalDevice { get; private set; }
         public string Interface { get; private set; }
         public string Port { get; private set; }
-        public DateTime LastSeenAt { get; private set; }
+        public DateTime LastSeenAt { get; set; }
     }
 
     /// <summary>

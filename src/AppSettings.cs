@@ -802,7 +802,7 @@ internal sealed class AppSettings
             })));
     }
 
-    private static string SerializeKnownExternalDrives(IEnumerable<KnownExternalDrive> drives)
+    internal static string SerializeKnownExternalDrives(IEnumerable<KnownExternalDrive> drives)
     {
         return string.Join(";", drives
             .Where(d => !string.IsNullOrWhiteSpace(d.Drive))

@@ -244,7 +244,7 @@ namespace Festplattenwarner
         {
             if (disposing)
             {
-                foreach (var timer in new[] { heartbeatTimer, startupTimer, updateTimer, blinkTimer, trayCloseTimer, columnSaveTimer }) timer.Dispose();
+                foreach (var timer in new[] { heartbeatTimer, startupTimer, updateTimer, blinkTimer, trayCloseTimer, columnSaveTimer, previewHideTimer }) timer.Dispose();
                 notifyIcon.Dispose();
                 trayMenu.Dispose();
                 cloudFolderMenu.Dispose();

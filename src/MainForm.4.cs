@@ -421,6 +421,16 @@ namespace Festplattenwarner
                 }
             }
 
+            // A present known drive keeps its stored placement, so the warnings above still tell
+            // where it was remembered; only its last-seen time becomes this check's.
+            List<KnownExternalDrive> present = known.Where(delegate(KnownExternalDrive drive) { return KnownExternalPresent(drive, externalRecords); }).ToList();
+            present.ForEach(delegate(KnownExternalDrive drive) { drive.LastSeenAt = snapshot.CheckedAt; });
+            if (present.Count > 0)
+            {
+                settings.KnownExternalDrivesCsv = AppSettings.SerializeKnownExternalDrives(known);
+                profileChanged = true;
+            }
+
             foreach (PartitionRecord record in externalRecords)
             {
                 if (!known.Any(delegate(KnownExternalDrive drive) { return ExternalRecordMatchesKnown(record, drive); }))

@@ -2,8 +2,8 @@
 # Start script for Festplattenwarner under Mono with the stand-ins of this folder (see README):
 # the Windows API library (dllmap in the built Festplattenwarner.exe.config), smartctl.exe and
 # winget.exe on PATH, the WMI stand-in on MONO_PATH, the Hard Disk Sentinel and WinDirStat folders
-# registered in the emulated HKLM under MONO_REGISTRY_PATH. The program folders are copies in the state folder, where they
-# record their calls.
+# registered in the emulated HKLM under MONO_REGISTRY_PATH. The program folders are copies in the
+# state folder, where they record their calls.
 # It runs the built program with the switches given, on the current DISPLAY, or under xvfb-run
 # where there is none. Build first with: dotnet build Festplattenwarner.csproj
 set -euo pipefail
