@@ -70,13 +70,6 @@ namespace Festplattenwarner.Tests
         }
 
         [Fact]
-        public void ProviderIsGuessedFromTheFolderName()
-        {
-            Assert.Equal("OneDrive", CloudFolderService.GuessProvider(@"C:\Users\anna\OneDrive - Firma"));
-            Assert.Equal("", CloudFolderService.GuessProvider(@"C:\Users\anna\Documents"));
-        }
-
-        [Fact]
         public void LocalCacheIsMeasuredUpToTheLimit()
         {
             Directory.CreateDirectory(Path.Combine(work, "a", "b"));

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Festplattenwarner.Tests
@@ -82,7 +83,7 @@ namespace Festplattenwarner.Tests
             var warning = Run("--check-once");
             Assert.Equal(2, warning.exitCode);
             Assert.Contains("- /: Only", warning.output);
-            Assert.Equal(2, File.ReadAllLines(Data("drive-history.jsonl")).Length);
+            Assert.Equal(2, File.ReadAllLines(Data("drive-history.jsonl")).Count(l => SimpleJson.ReadHistory(l)?.Drive == "/"));
             Assert.Contains("cli-check", string.Join(" ", Directory.GetDirectories(Data("backups"))));
             Assert.Contains("/: Only", File.ReadAllText(Data("warnings-state.json")));
             Assert.Contains("\"Drive\": \"/\"", File.ReadAllText(Path.Combine(Data("snapshots"), "partitionen.json")));
@@ -118,7 +119,8 @@ namespace Festplattenwarner.Tests
             var warning = Run("--smart-check-once");
             Assert.Equal(2, warning.exitCode);
             Assert.Contains("Geraete: 2", warning.output);
-            Assert.Contains("HDS: Example SATA HDD 2TB EXHDD-2T-0001; Hard Disk Sentinel Health 87%; Temp=38", warning.output);
+            Assert.Contains("smartctl gefunden: True", warning.output);
+            Assert.Contains("HDS: Example SATA HDD 2TB EXHDD-2T-0001; Hard Disk Sentinel Health 87%; Temp=38; Stunden=21450", warning.output);
             Assert.Contains("WARNUNG: SMART HDS: Example NVMe SSD 1TB EXNVME-1T-0002: Temperature C 58", warning.output);
 
             WriteSettings(new AppSettings { Language = "en", SmartTemperatureWarningC = 60, StartWithWindows = false });

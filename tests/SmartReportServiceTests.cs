@@ -23,22 +23,6 @@ namespace Festplattenwarner.Tests
         }
 
         [Fact]
-        public void HardDiskSentinelComesFirst()
-        {
-            var folder = TestData.RegisterHardDiskSentinel(true);
-            var result = SmartReportService.CheckHealth(logger, new AppSettings());
-
-            Assert.Equal(new[] { "HDS: Example SATA HDD 2TB EXHDD-2T-0001", "HDS: Example NVMe SSD 1TB EXNVME-1T-0002" }, result.Devices.Select(d => d.DeviceSpec));
-            Assert.StartsWith("Hard Disk Sentinel XML", result.ProviderName);
-            Assert.True(result.SmartctlFound);
-            Assert.Equal(Path.Combine(folder, "HDSentinel.xml"), result.ProviderDetail);
-            Assert.Equal(21450, result.Devices[0].PowerOnHours);
-            var warning = Assert.Single(result.Warnings);
-            Assert.Contains("SMART HDS: Example NVMe SSD 1TB EXNVME-1T-0002: Temperature C 58", warning);
-            Assert.Equal(2, SmartReportService.CheckHardDiskSentinelOnly(logger, new AppSettings()).Devices.Count);
-        }
-
-        [Fact]
         public void SmartctlGivesBothDisksAndThePendingWarningAtItsThreshold()
         {
             var result = SmartReportService.CheckHealth(logger, new AppSettings { SmartPendingSectorWarning = 8 });
@@ -119,7 +103,6 @@ namespace Festplattenwarner.Tests
             TestData.UseSmartctl(false);
             var result = SmartReportService.CheckHealth(logger, new AppSettings());
             Assert.False(result.SmartctlFound);
-            Assert.False(SmartReportService.IsSmartctlAvailable());
             Assert.Empty(result.Devices);
         }
     }

@@ -95,16 +95,23 @@ namespace Festplattenwarner.Tests
         }
 
         /// <summary>
-        /// Bind-mounts a new empty folder onto itself (as root), so the scan lists it as a drive
-        /// beside "/", on which per-drive settings do not stick; false unmounts it.
+        /// Mounts (as root) the image file at the point, or without one bind-mounts the new folder
+        /// onto itself, so the scan lists it as a drive beside "/", on which per-drive settings do
+        /// not stick. Mono splits the arguments as a shell does, so a backslash stays only quoted.
         /// </summary>
-        public static void Mount(string point, bool mount = true)
+        public static void Mount(string point, string image = null)
         {
             Directory.CreateDirectory(point);
-            var arguments = (mount ? "--bind \"" + point + "\" " : "") + "\"" + point + "\"";
-            using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mount ? "mount" : "umount", arguments) { UseShellExecute = false }))
+            Run("mount", (image == null ? "--bind '" + point : "-o loop '" + image) + "' '" + point + "'");
+        }
+
+        public static void Unmount(string point) => Run("umount", "'" + point + "'");
+
+        public static void Run(string program, string arguments)
+        {
+            using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program, arguments) { UseShellExecute = false }))
             {
-                Assert.True(process.WaitForExit(30000), "mount did not end");
+                Assert.True(process.WaitForExit(30000), program + " did not end");
                 Assert.Equal(0, process.ExitCode);
             }
         }

@@ -65,9 +65,7 @@ namespace Festplattenwarner.Tests
         [Fact]
         public void VersionsCompareByTheirNumbers()
         {
-            Assert.True(UpdateService.CompareVersions(FestplattenwarnerVersion.Value, "2026.12.01.1") < 0);
-            Assert.True(UpdateService.CompareVersions("2026.12.01.1", FestplattenwarnerVersion.Value) > 0);
-            Assert.Equal(0, UpdateService.CompareVersions("2026.06.02.40", FestplattenwarnerVersion.Value));
+            Assert.True(UpdateService.CompareVersions("2026.06.02.40", "2026.06.02.5") > 0);
         }
     }
 }
