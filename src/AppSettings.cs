@@ -135,9 +135,9 @@ internal sealed class AppSettings
         SubWindowGridHiddenColumnsCsv = (SubWindowGridHiddenColumnsCsv ?? "").Trim();
         SmartMappingOverridesCsv = SerializeSmartMappings(ParseSmartMappingOverrides());
         KnownExternalDrivesCsv = SerializeKnownExternalDrives(ParseKnownExternalDrives());
+        ExternalBackupMissingDays = Compat.Clamp(ExternalBackupMissingDays, 1, 365);
         ExternalDriveProfilesCsv = SerializeExternalProfiles(ParseExternalDriveProfiles());
         ExternalDriveStateCsv = NormalizeDriveStateCsv(ExternalDriveStateCsv);
-        ExternalBackupMissingDays = Compat.Clamp(ExternalBackupMissingDays, 1, 365);
         SmartTemperatureTrendWarningCPerDay = Compat.Clamp(SmartTemperatureTrendWarningCPerDay, 1, 50);
         SmartRiskWarningScore = Compat.Clamp(SmartRiskWarningScore, 1, 100);
         UpdateLastCheckDate = NormalizeDate(UpdateLastCheckDate);

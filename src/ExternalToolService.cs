@@ -188,8 +188,9 @@ namespace Festplattenwarner
             // error to handle.
             if (tool == null || string.IsNullOrWhiteSpace(tool.Path) || !File.Exists(tool.Path)) return;
             // The match evaluator is used instead of a replacement string so that characters in
-            // the drive root are never read as substitution tokens.
-            string args = Regex.Replace(tool.Arguments ?? "", @"\{drive\}", _ => DriveRoot(drive), RegexOptions.IgnoreCase);
+            // the drive root are never read as substitution tokens. The placeholder stands in
+            // quotes, so a trailing backslash is doubled: a single one would escape the quote.
+            string args = Regex.Replace(tool.Arguments ?? "", @"\{drive\}", _ => Regex.Replace(DriveRoot(drive), @"\\+$", m => m.Value + m.Value), RegexOptions.IgnoreCase);
             var psi = new ProcessStartInfo(tool.Path, args)
             {
                 UseShellExecute = true,

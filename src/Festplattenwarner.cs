@@ -293,17 +293,20 @@ internal sealed class DiskScanner
         try
         {
             using var logical = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_LogicalDisk");
-            foreach (ManagementObject logicalDisk in logical.Get())
+            using var logicalDisks = logical.Get();
+            foreach (ManagementObject logicalDisk in logicalDisks)
             {
                 using (logicalDisk)
                 {
                     string deviceId = logicalDisk["DeviceID"]?.ToString() ?? "";
                     if (deviceId.Length == 0) continue;
-                    foreach (ManagementObject partition in logicalDisk.GetRelated("Win32_DiskPartition"))
+                    using var partitions = logicalDisk.GetRelated("Win32_DiskPartition");
+                    foreach (ManagementObject partition in partitions)
                     {
                         using (partition)
                         {
-                            foreach (ManagementObject drive in partition.GetRelated("Win32_DiskDrive"))
+                            using var drives = partition.GetRelated("Win32_DiskDrive");
+                            foreach (ManagementObject drive in drives)
                             {
                                 using (drive)
                                 {

@@ -227,8 +227,9 @@ namespace Festplattenwarner
                 };
                 using (ManagementObjectSearcher searcher =
                     new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * FROM HDSentinel"), options))
+                using (ManagementObjectCollection items = searcher.Get())
                 {
-                    foreach (ManagementObject item in searcher.Get())
+                    foreach (ManagementObject item in items)
                     {
                         // Each ManagementObject is disposed after use because the searcher
                         // enumeration hands out a new object per row.
@@ -357,12 +358,9 @@ namespace Festplattenwarner
                 return;
             }
 
+            // The first field is the temperature; the fifth is the performance percentage.
             int? temp = ParseIntInvariant(fields[0]);
             int? health = ParseIntInvariant(fields[3]);
-            int? performance = ParseIntInvariant(fields[4]);
-            // The fifth field is preferred over the first for the displayed temperature, and the
-            // first is used only when the fifth is not an integer.
-            int? displayedTemp = performance ?? temp;
 
             result.Add(new SmartDeviceSnapshot
             {
@@ -372,7 +370,7 @@ namespace Festplattenwarner
                 PhysicalDriveIndex = ParseFirstInt(section),
                 Enclosure = section,
                 HealthStatus = health.HasValue ? string.Format("Hard Disk Sentinel Health {0}%", health.Value) : "Hard Disk Sentinel",
-                TemperatureC = displayedTemp,
+                TemperatureC = temp,
                 RawHealth = "Hard Disk Sentinel STA: " + path,
                 RawAttributes = line,
             });

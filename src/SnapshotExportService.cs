@@ -42,7 +42,7 @@ namespace Festplattenwarner
                 // The warning count prefers WarningDetails and falls back to Warnings; with a null
                 // result it is 0. A null WarningDetails list on a non-null result also falls
                 // through to Warnings.
-                var manifest = new[] { new Dictionary<string, object> { {"created_at", DateTime.Now}, {"folder", SnapshotDir}, {"partitionen", partitionRows.Count}, {"cloud_ordner", cloudRows.Count}, {"smart_werte", smartRows.Count}, {"warnungen", result?.WarningDetails.Count ?? result?.Warnings.Count ?? 0}, {"note", "Diese Dateien werden bei jeder Prüfung und Cloud-Aktualisierung überschrieben."} } };
+                var manifest = new[] { new Dictionary<string, object> { {"created_at", DateTime.Now}, {"folder", SnapshotDir}, {"partitionen", partitionRows.Count}, {"cloud_ordner", cloudRows.Count}, {"smart_werte", smartRows.Count}, {"warnungen", result?.WarningDetails?.Count ?? result?.Warnings.Count ?? 0}, {"note", "Diese Dateien werden bei jeder Prüfung und Cloud-Aktualisierung überschrieben."} } };
                 // The manifest is written after the data files, so its counts describe the files
                 // that were just written.
                 WriteJson(Path.Combine(SnapshotDir, "manifest.json"), manifest.ToList());

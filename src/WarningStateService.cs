@@ -222,17 +222,18 @@ namespace Festplattenwarner
                     ? "SMART-Details öffnen, betroffene Partition/physische Platte prüfen und bei HDSentinel die Rohwerte gegenlesen."
                     : "Open SMART details, check the affected partition/physical disk and compare raw values in HDSentinel.";
                 // Key uses the device and trigger instead of the full text, so changing raw values
-                // in the message keep the same record.
-                record.Key = StableKey("SMART", record.TriggerDetail.Length == 0 ? text : record.TriggerDetail + "|" + record.Trigger);
+                // in the message keep the same record. A matched device keeps the numbers of its
+                // name, so two disks that differ only in them keep a record each.
+                record.Key = StableKey("SMART", record.TriggerDetail.Length == 0 ? text : record.TriggerDetail + "|" + record.Trigger, device != null);
                 return record;
             }
 
             if (part != null || lower.Contains("frei") || lower.Contains("speicher") || lower.Contains("platz") || lower.Contains("%"))
             {
                 record.Category = de ? "Speicherplatz" : "Space";
-                // "0,0" or "0.0" in the text raises the score to 90. Because it is a substring
-                // test, "10.05 GB" also matches.
-                record.Score = lower.Contains("0,0") || lower.Contains("0.0") ? 90 : 72;
+                // "0,0 GB frei" or "0.0 GB free" in the text raises the score to 90; "20.0 GB
+                // free" or a threshold of "0.0 GB" does not.
+                record.Score = Regex.IsMatch(lower, @"(?<![0-9])0[,.]0 gb fre") ? 90 : 72;
                 record.Severity = Severity(record.Score, de);
                 if (part != null)
                 {
@@ -356,9 +357,8 @@ namespace Festplattenwarner
             var parts = new List<string>();
             if (device.PhysicalDriveIndex.HasValue) parts.Add("Disk #" + device.PhysicalDriveIndex.Value.ToString(CultureInfo.InvariantCulture));
             if (!string.IsNullOrWhiteSpace(device.SourceId)) parts.Add(device.SourceId);
-            // DeviceSpec is not null-checked here. MatchSmartDevice can pick a device that has
-            // only a SourceId, and a null DeviceSpec then throws.
-            parts.Add(device.DeviceSpec.Replace("HDS: ", "").Trim());
+            // MatchSmartDevice can pick a device with only a SourceId, so DeviceSpec may be null.
+            parts.Add((device.DeviceSpec ?? "").Replace("HDS: ", "").Trim());
             return string.Join(" | ", parts.Where(p => !string.IsNullOrWhiteSpace(p)));
         }
 
@@ -394,16 +394,16 @@ namespace Festplattenwarner
 
         /// <summary>
         /// Normalizes the text so repeated scans map to one key: lower case, collapsed whitespace,
-        /// and every number (with an optional , or . decimal part) replaced by "#". Example: "C:
-        /// 4,5 GB frei" becomes "space:c: # gb frei".
+        /// and, unless keepNumbers is set, every number (with an optional , or . decimal part)
+        /// replaced by "#". Example: "C: 4,5 GB frei" becomes "space:c: # gb frei".
         /// </summary>
-        private static string StableKey(string category, string text)
+        private static string StableKey(string category, string text, bool keepNumbers = false)
         {
             string value = (text ?? "").ToLowerInvariant();
             value = Regex.Replace(value, @"\s+", " ").Trim();
-            // The drive letter survives this step, but disk numbers do not: "Disk 1" and "Disk 2"
-            // end up with the same key.
-            value = Regex.Replace(value, @"[0-9]+([,.][0-9]+)?", "#");
+            // The drive letter survives this step, but without keepNumbers disk numbers do not:
+            // "Disk 1" and "Disk 2" end up with the same key.
+            if (!keepNumbers) value = Regex.Replace(value, @"[0-9]+([,.][0-9]+)?", "#");
             return category + ":" + value;
         }
 

@@ -20,6 +20,7 @@ namespace Festplattenwarner.Tests
         {
             TestData.RegisterHardDiskSentinel(false);
             TestData.UseSmartctl(false);
+            Environment.SetEnvironmentVariable("SMARTCTL_STUB_DISKS", null);
         }
 
         [Fact]
@@ -51,21 +52,24 @@ namespace Festplattenwarner.Tests
         [Fact]
         public void ADiskThatCannotBeOpenedReportsAccessDenied()
         {
-            var disks = Path.Combine(TestData.Home, "disks-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(disks);
-            File.WriteAllText(Path.Combine(disks, "sda.json"), "{\"type\":\"sat\",\"protocol\":\"ATA\",\"open_error\":\"Permission denied\"}");
-            Environment.SetEnvironmentVariable("SMARTCTL_STUB_DISKS", disks);
-            try
-            {
-                var result = SmartReportService.CheckHealth(logger, new AppSettings());
-                Assert.True(result.AccessDenied);
-                Assert.Empty(result.Devices);
-                Assert.Contains("Permission denied", result.LastError);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("SMARTCTL_STUB_DISKS", null);
-            }
+            File.WriteAllText(Path.Combine(TestData.NewSmartctlDisks(), "sda.json"), TestData.DeniedDisk);
+            var result = SmartReportService.CheckHealth(logger, new AppSettings());
+            Assert.True(result.AccessDenied);
+            Assert.Empty(result.Devices);
+            Assert.Contains("Permission denied", result.LastError);
+        }
+
+        [Fact]
+        public void AHardDiskSentinelStatusFileGivesTheTemperatureOfItsFirstField()
+        {
+            var folder = TestData.RegisterHardDiskSentinel(true);
+            File.Delete(Path.Combine(folder, "HDSentinel.xml"));
+            // Temperature, two other fields, health and performance.
+            File.WriteAllText(Path.Combine(folder, "HDSentinel.sta"), "[Sta_Disk_0]\n" + (int)DateTime.Now.ToOADate() + "=38,0,0,87,100\n");
+
+            var device = SmartReportService.CheckHealth(logger, new AppSettings()).Devices.Single();
+            Assert.Equal("Hard Disk Sentinel Health 87%", device.HealthStatus);
+            Assert.Equal(38, device.TemperatureC);
         }
 
         [Fact]

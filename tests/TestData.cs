@@ -95,6 +95,20 @@ namespace Festplattenwarner.Tests
         }
 
         /// <summary>
+        /// Points the smartctl stand-in at a new empty folder for the caller's disk files; the
+        /// test's Dispose points it back at its own disks.
+        /// </summary>
+        public const string DeniedDisk = "{\"type\":\"sat\",\"protocol\":\"ATA\",\"open_error\":\"Permission denied\"}";
+
+        public static string NewSmartctlDisks()
+        {
+            var disks = Path.Combine(Home, "disks-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(disks);
+            Environment.SetEnvironmentVariable("SMARTCTL_STUB_DISKS", disks);
+            return disks;
+        }
+
+        /// <summary>
         /// Mounts (as root) the image file at the point, or without one bind-mounts the new folder
         /// onto itself, so the scan lists it as a drive beside "/", on which per-drive settings do
         /// not stick. Mono splits the arguments as a shell does, so a backslash stays only quoted.

@@ -108,7 +108,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementBaseObject> items;
 
@@ -120,6 +120,10 @@ namespace System.Management
         public ManagementObjectEnumerator GetEnumerator() => new ManagementObjectEnumerator(items);
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public void Dispose()
+        {
+        }
 
         public class ManagementObjectEnumerator : IEnumerator, IDisposable
         {
