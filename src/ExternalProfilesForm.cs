@@ -139,10 +139,10 @@ namespace Festplattenwarner
             {
                 ExternalDriveProfile profile = settings.GetExternalProfile(drive);
                 string stableKey = AppSettings.ExternalStableKey(drive);
-                // A drive counts as present when the stable key matches case-insensitively, or
-                // when the drive letter matches. An empty stable key falls back to the letter
-                // alone, so another disk that now holds the same letter is shown as Present.
-                PartitionRecord current = currentRecords.FirstOrDefault(r => (stableKey.Length > 0 && AppSettings.ExternalStableKey(r).Equals(stableKey, StringComparison.OrdinalIgnoreCase)) || r.Drive.Equals(drive.Drive, StringComparison.OrdinalIgnoreCase));
+                // A drive counts as present when the stable key matches case-insensitively. Only an
+                // empty stable key falls back to the drive letter, so another disk that now holds
+                // the same letter does not make a drive with a key present.
+                PartitionRecord current = currentRecords.FirstOrDefault(r => stableKey.Length > 0 ? AppSettings.ExternalStableKey(r).Equals(stableKey, StringComparison.OrdinalIgnoreCase) : r.Drive.Equals(drive.Drive, StringComparison.OrdinalIgnoreCase));
                 // Grouping of table entries by connected state serves a regular status indicator
                 string state = current == null ? I18n.T(language, "Absent") : I18n.T(language, "Present");
                 int row = grid.Rows.Add(

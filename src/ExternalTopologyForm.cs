@@ -149,9 +149,9 @@ namespace Festplattenwarner
 
             foreach (var drive in known.OrderBy(d => d.Drive, StringComparer.OrdinalIgnoreCase))
             {
-                // A second known drive that also matches an already claimed record still receives
-                // it here, so one attached disk can show as present on several known rows.
-                var current = currentRecords.FirstOrDefault(r => CurrentMatchesKnown(r, drive));
+                // A record already claimed by an earlier known drive is skipped, so one attached
+                // disk shows as present on one known row at most.
+                var current = currentRecords.FirstOrDefault(r => !usedCurrent.Contains(r.Drive) && CurrentMatchesKnown(r, drive));
                 // Claims are tracked by current drive letter, case-insensitively, so two records
                 // sharing a letter are both treated as claimed.
                 if (current != null) usedCurrent.Add(current.Drive);

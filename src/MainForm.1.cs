@@ -32,6 +32,7 @@ namespace Festplattenwarner
         private readonly System.Windows.Forms.Timer previewHideTimer = new System.Windows.Forms.Timer { Interval = 300 };
         private readonly Dictionary<string, string> smartChangeByDevice = new Dictionary<string, string>();
         private readonly Dictionary<string, int> gridDefaultWidths = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<Font, Font> italicFonts = new Dictionary<Font, Font>();
         private readonly List<Button> cloudFilterExtraButtons = new List<Button>();
         private readonly List<Button> cloudOnlySyncRootButtons = new List<Button>();
         private List<Button> cloudFilterButtons = new List<Button>();

@@ -73,8 +73,8 @@ namespace Festplattenwarner
                     TrayAction(Tr("ImportSettings"), Tr("ImportSettings"), ImportSettings, true, true, false, false, false, false),
                     TrayAction(Tr("UpdateCheck"), Tr("UpdateCheck"), delegate { CheckForUpdatesAsync(true); }, true, true, false, false, false, false),
                     TrayAction(Tr("ReportIssue"), Tr("ReportIssue"), CreateErrorReport, true, true, false, false, false, false),
-                    TrayAction(Tr("Help"), Tr("Help"), delegate { new HelpForm(settings.Language).ShowDialog(this); }, true, true, false, false, false, false),
-                    TrayAction(Tr("About"), Tr("About"), delegate { new AboutForm(settings.Language).ShowDialog(this); }, true, true, false, false, false, false)
+                    TrayAction(Tr("Help"), Tr("Help"), delegate { using (var help = new HelpForm(settings.Language)) help.ShowDialog(this); }, true, true, false, false, false, false),
+                    TrayAction(Tr("About"), Tr("About"), delegate { using (var about = new AboutForm(settings.Language)) about.ShowDialog(this); }, true, true, false, false, false, false)
                 }),
                 new TrayMenuSection(GroupText("Programm", "Program"), new TrayMenuCommand[]
                 {
@@ -442,7 +442,9 @@ namespace Festplattenwarner
 
             if (!folder.FolderExists)
             {
-                row.DefaultCellStyle.Font = new Font(table.Font, FontStyle.Italic);
+                // One italic font per table font serves every refresh, so no row makes its own.
+                if (!italicFonts.TryGetValue(table.Font, out Font italic)) italicFonts[table.Font] = italic = new Font(table.Font, FontStyle.Italic);
+                row.DefaultCellStyle.Font = italic;
             }
         }
 
@@ -482,8 +484,9 @@ namespace Festplattenwarner
             }
 
             table.ClearSelection();
-            // The clicked row is selected explicitly because a right click does not change the
-            // selection of a DataGridView.
+            // The clicked cell is made current and its row selected explicitly, because a right
+            // click changes neither in a DataGridView; the column items act on the current cell.
+            if (e.ColumnIndex >= 0) table.CurrentCell = table.Rows[e.RowIndex].Cells[e.ColumnIndex];
             table.Rows[e.RowIndex].Selected = true;
             CloudFolderRecord folder = table.Rows[e.RowIndex].Tag as CloudFolderRecord;
             if (folder != null)
@@ -501,6 +504,8 @@ namespace Festplattenwarner
             oneItem.ToolTipText = Tr("TipAutoSizeThisColumn");
             ToolStripMenuItem allItem = (ToolStripMenuItem)menu.Items.Add(Tr("AutoSizeAllColumns"), null, delegate { SubWindowStateService.AutoSizeAllColumnsToContent(table); });
             allItem.ToolTipText = Tr("TipAutoSizeAllColumns");
+            // The menu is disposed once it has closed and its click has run.
+            menu.Closed += delegate { table.BeginInvoke(new Action(menu.Dispose)); };
             menu.Show(table, location);
         }
 

@@ -284,13 +284,15 @@ namespace Festplattenwarner
                 UpdateTrayIcon();
                 SettingsStore.WriteRuntimeStatus(true, Visible, settings.Active ? "active" : "paused");
                 ShowWarningBalloonIfNeeded(snapshot, manual);
-                // The next check is scheduled only on this success path.
                 ScheduleNextCheck(settings.CheckInterval);
             }
             catch (Exception ex)
             {
                 logger.Error("scan failed", ex);
                 notifyIcon.ShowBalloonTip(6000, "Festplattenwarner", Tr("CheckFailed"), ToolTipIcon.Error);
+                // A failed check waits for the next interval too, so the heartbeat does not repeat
+                // it and its balloon at once.
+                ScheduleNextCheck(settings.CheckInterval);
             }
             finally
             {

@@ -140,11 +140,11 @@ namespace Festplattenwarner {
                 // Grid lines are drawn from the bottom up. For example, level 50 gives 30 + 186 -
                 // 93 = 123.
                 double y = top + height - (height * level / 100.0);
-                sb.AppendLine(string.Format("<line x1=\"{0}\" y1=\"{1:0.#}\" x2=\"{2}\" y2=\"{3:0.#}\" stroke=\"#e1e7ee\"/>", left, y, left + width, y));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<line x1=\"{0}\" y1=\"{1:0.#}\" x2=\"{2}\" y2=\"{3:0.#}\" stroke=\"#e1e7ee\"/>", left, y, left + width, y));
                 // The left and right labels show the same 0..100 scale. Only temperature and risk
                 // are pinned to it; hours and errors are scaled to their own range.
-                sb.AppendLine(string.Format("<text x=\"8\" y=\"{0:0.#}\" font-size=\"11\" fill=\"#667484\">{1}%/C</text>", y + 4, level));
-                sb.AppendLine(string.Format("<text x=\"{0}\" y=\"{1:0.#}\" font-size=\"11\" text-anchor=\"end\" fill=\"#667484\">{2}</text>", 972, y + 4, level));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<text x=\"8\" y=\"{0:0.#}\" font-size=\"11\" fill=\"#667484\">{1}%/C</text>", y + 4, level));
+                sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "<text x=\"{0}\" y=\"{1:0.#}\" font-size=\"11\" text-anchor=\"end\" fill=\"#667484\">{2}</text>", 972, y + 4, level));
             }
             DrawSvgSeries(sb, points.Select(p => p.TemperatureC.HasValue ? (double?)p.TemperatureC.Value : null).ToList(), left, top, width, height, "#2d7d5c", 0, 100);
             // Power-on hours are shifted so the oldest value starts at 0. This shows growth over

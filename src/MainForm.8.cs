@@ -130,18 +130,18 @@ namespace Festplattenwarner
             // That way the tray is correct even while the window is hidden or being rebuilt.
             externalChangeNotificationsTrayItem.Checked = settings.ExternalDriveChangeNotifications;
             smartWarningsTrayItem.Checked = settings.SmartWarningsEnabled;
-            bool smartFailureActive = !SmartFailureActive();
+            bool smartFailureActive = SmartFailureActive();
             // SMART items appear when devices are known either from the last scan or from the
             // stored diagnostics.
             bool smartAvailable = currentSmartDevices.Count > 0 || SmartReportService.ReadDiagnostics().Devices.Count > 0;
             smartWarningsTrayItem.Visible = true;
-            smartReportTrayItem.Visible = smartFailureActive && smartAvailable;
+            smartReportTrayItem.Visible = !smartFailureActive && smartAvailable;
             smartDetailsTrayItem.Visible = smartAvailable;
             smartDiagnosticsTrayItem.Visible = true;
-            smartThresholdsTrayItem.Visible = smartFailureActive && smartAvailable;
+            smartThresholdsTrayItem.Visible = !smartFailureActive && smartAvailable;
             smartRecheckTrayItem.Visible = smartFailureActive;
-            smartInstallTrayItem.Visible = smartFailureActive && smartctlMissing;
-            smartUninstallTrayItem.Visible = smartFailureActive && SmartReportService.IsSmartctlAvailable();
+            smartInstallTrayItem.Visible = !smartFailureActive && smartctlMissing;
+            smartUninstallTrayItem.Visible = !smartFailureActive && SmartReportService.IsSmartctlAvailable();
             smartRecheckAdminTrayItem.Visible = smartFailureActive && SmartReportService.IsSmartctlAvailable();
             int warningCount = currentResult == null ? 0 : currentResult.Warnings.Count;
             warningSummaryTrayItem.Visible = currentResult != null;
@@ -183,7 +183,10 @@ namespace Festplattenwarner
             // The whole UI is rebuilt so that every translated text is recreated. Controls, tray
             // and settings must be reapplied in this order, and the result data is redrawn only if
             // a check already exists.
+            // The old controls are disposed, so a rebuild leaves no handles behind.
+            var oldControls = this.Controls.Cast<Control>().ToList();
             this.Controls.Clear();
+            oldControls.ForEach(control => control.Dispose());
             BuildUi();
             BuildTray();
             RefreshCloudFolders();

@@ -31,17 +31,17 @@ namespace Festplattenwarner
                     AddZipFile(zip, RuntimePaths.HistoryJsonl, "drive-history.jsonl");
                     AddZipFile(zip, RuntimePaths.LogFile, "Festplattenwarner.log");
                     AddZipFile(zip, RuntimePaths.RuntimeStatusJson, "runtime-status.json");
-                    // Written while the archive is still open, so it can name a zip that is later
-                    // left incomplete if disposal fails.
-                    File.WriteAllText(Path.Combine(RuntimePaths.Reports, "last-report-path.txt"), zipPath);
-                    // The body is escaped for the mailto URI. The subject in the literal below is
-                    // passed unescaped, with its spaces left as they are.
-                    string body = Uri.EscapeDataString(string.Format(Tr("ErrorReportMailBody"), zipPath));
-                    // A mailto link can only carry text, so the user must attach the zip named in
-                    // the body by hand.
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:Festplattenwarner@support.example?subject=Festplattenwarner Fehlerbericht&body=" + body) { UseShellExecute = true });
-                    MessageBox.Show(string.Format(Tr("ErrorReportCreated"), zipPath), Tr("ReportIssue"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
+                // Written after the archive is closed, so the zip it names is complete and can be
+                // attached while the message below is still shown.
+                File.WriteAllText(Path.Combine(RuntimePaths.Reports, "last-report-path.txt"), zipPath);
+                // The body is escaped for the mailto URI. The subject in the literal below is
+                // passed unescaped, with its spaces left as they are.
+                string body = Uri.EscapeDataString(string.Format(Tr("ErrorReportMailBody"), zipPath));
+                // A mailto link can only carry text, so the user must attach the zip named in
+                // the body by hand.
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mailto:Festplattenwarner@support.example?subject=Festplattenwarner Fehlerbericht&body=" + body) { UseShellExecute = true });
+                MessageBox.Show(string.Format(Tr("ErrorReportCreated"), zipPath), Tr("ReportIssue"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex) { logger.Error("error report failed", ex); MessageBox.Show(Tr("ErrorReportFailed"), "Festplattenwarner", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }

@@ -372,8 +372,12 @@ namespace Festplattenwarner
             trayMenu.SuspendLayout();
             try
             {
+                // The previous panel and its host are disposed, so rebuilds leave no handles
+                // behind.
+                var previous = trayMenu.Items.Cast<ToolStripItem>().ToList();
                 trayMenu.Items.Clear();
                 trayMenu.Items.Add(host);
+                previous.ForEach(item => item.Dispose());
             }
             finally
             {

@@ -26,6 +26,9 @@ namespace Festplattenwarner
             // Re-raises the chart's event so owners subscribe only to the form.
             chart.ScaleModeChanged += mode => { if (ScaleModeChanged != null) ScaleModeChanged(mode); };
             Controls.Add(chart);
+            // Docking runs from the last control to the first: header on top, then the SMART line,
+            // and the chart fills the rest.
+            chart.BringToFront(); header.SendToBack();
             // Hiding on Deactivate makes the popup close as soon as the user clicks elsewhere.
             Deactivate += delegate { Hide(); };
         }

@@ -300,6 +300,8 @@ namespace Festplattenwarner
             int index = grid.Columns.Add(name, header);
             DataGridViewColumn c = grid.Columns[index];
             c.Width = width;
+            // The default width, for ResetColumns.
+            c.Tag = width;
             c.MinimumWidth = minimumWidth;
             c.Resizable = DataGridViewTriState.True;
             c.SortMode = DataGridViewColumnSortMode.Automatic;
@@ -351,9 +353,9 @@ namespace Festplattenwarner
 
         /// <summary>
         /// Partitions are first matched on the physical drive number. Only when that finds nothing
-        /// is the source ID searched for a drive letter with its colon dropped. For example, a
-        /// partition "D:" matches any source ID containing "D". Duplicates are dropped ignoring
-        /// case, and an empty string means no match.
+        /// is the source ID searched for the partition's drive with its colon. For example, a
+        /// partition "D:" matches a source ID containing "D:" but not "Drive 1". Duplicates are
+        /// dropped ignoring case, and an empty string means no match.
         /// </summary>
         private string DriveLettersFor(SmartDeviceSnapshot device)
         {
@@ -368,7 +370,7 @@ namespace Festplattenwarner
             if (letters.Count == 0 && !string.IsNullOrWhiteSpace(device.SourceId))
             {
                 letters.AddRange(partitions
-                    .Where(p => device.SourceId.IndexOf(p.Drive.TrimEnd(':'), StringComparison.OrdinalIgnoreCase) >= 0)
+                    .Where(p => device.SourceId.IndexOf(p.Drive, StringComparison.OrdinalIgnoreCase) >= 0)
                     .OrderBy(p => p.Drive, StringComparer.OrdinalIgnoreCase)
                     .Select(p => p.Drive));
             }
@@ -528,8 +530,8 @@ namespace Festplattenwarner
         }
 
         /// <summary>
-        /// Widths are cleared before ApplyColumnWidths runs, so no stored widths match and the
-        /// current widths are kept. Display order is not reset here.
+        /// Stored widths are cleared and every column gets its default width back. Display order is
+        /// not reset here.
         /// </summary>
         private void ResetColumns()
         {
@@ -538,7 +540,10 @@ namespace Festplattenwarner
             settings.Normalize();
             SettingsStore.Save(settings, logger, "smart-details-columns-reset");
             foreach (DataGridViewColumn column in grid.Columns.Cast<DataGridViewColumn>())
+            {
                 column.Visible = true;
+                column.Width = (int)column.Tag;
+            }
             ApplyColumnWidths();
         }
 

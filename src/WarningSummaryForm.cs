@@ -383,6 +383,8 @@ namespace Festplattenwarner
             {
                 return;
             }
+            // The menu is disposed once it has closed and its click has run.
+            menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); };
             menu.Show(grid, location);
         }
 
