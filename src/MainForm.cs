@@ -3,385 +3,718 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Festplattenwarner
 {
+    /// <summary>
+    /// The main window's state, its construction and the layout that BuildUi rebuilds whole on a
+    /// language change: settings panel and buttons on the left, cloud folders above the drive
+    /// grid on the right, the chart below. The other partial files hold the behaviour.
+    /// </summary>
     internal sealed partial class MainForm : Form
     {
-        private void BuildGridMenu()
+        private AppSettings settings;
+        private readonly Logger logger;
+        private readonly bool startMinimized;
+        private readonly DiskScanner scanner;
+        private readonly NotifyIcon notifyIcon = new NotifyIcon();
+        private readonly ContextMenuStrip trayMenu = new ContextMenuStrip { ShowImageMargin = false, Padding = Padding.Empty };
+        private readonly ContextMenuStrip cloudFolderMenu = new ContextMenuStrip();
+        private readonly ToolTip tips = new ToolTip();
+        private readonly System.Windows.Forms.Timer heartbeatTimer = new System.Windows.Forms.Timer { Interval = 30000 };
+        private readonly System.Windows.Forms.Timer startupTimer = new System.Windows.Forms.Timer { Interval = 1500 };
+        private readonly System.Windows.Forms.Timer updateTimer = new System.Windows.Forms.Timer { Interval = 24 * 60 * 60 * 1000 };
+        private readonly System.Windows.Forms.Timer blinkTimer = new System.Windows.Forms.Timer { Interval = 600 };
+        private readonly System.Windows.Forms.Timer trayCloseTimer = new System.Windows.Forms.Timer { Interval = 60000 };
+        private readonly System.Windows.Forms.Timer columnSaveTimer = new System.Windows.Forms.Timer { Interval = 900 };
+        private readonly System.Windows.Forms.Timer previewHideTimer = new System.Windows.Forms.Timer { Interval = 300 };
+        private readonly Dictionary<string, string> smartChangeByDevice = new Dictionary<string, string>();
+        private readonly Dictionary<string, int> gridDefaultWidths = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<Font, Font> italicFonts = new Dictionary<Font, Font>();
+        private readonly List<Button> cloudFilterExtraButtons = new List<Button>();
+        private readonly List<Button> cloudOnlySyncRootButtons = new List<Button>();
+        private List<Button> cloudFilterButtons = new List<Button>();
+
+        private ToolStripMenuItem activeTrayItem;
+        private ToolStripMenuItem autostartTrayItem;
+        private ToolStripMenuItem autoEmptyTrayItem;
+        private ToolStripMenuItem quietHoursTrayItem;
+        private ToolStripMenuItem monthlyReportTrayItem;
+        private ToolStripMenuItem externalMissingWarningsTrayItem;
+        private ToolStripMenuItem externalChangeNotificationsTrayItem;
+        private ToolStripMenuItem externalProfilesTrayItem;
+        private ToolStripMenuItem externalTopologyTrayItem;
+        private ToolStripMenuItem smartWarningsTrayItem;
+        private ToolStripMenuItem smartInstallTrayItem;
+        private ToolStripMenuItem smartUninstallTrayItem;
+        private ToolStripMenuItem smartRecheckAdminTrayItem;
+        private ToolStripMenuItem smartReportTrayItem;
+        private ToolStripMenuItem smartDetailsTrayItem;
+        private ToolStripMenuItem smartThresholdsTrayItem;
+        private ToolStripMenuItem smartRecheckTrayItem;
+        private ToolStripMenuItem smartDiagnosticsTrayItem;
+        private ToolStripMenuItem warningSummaryTrayItem;
+        private ToolStripMenuItem warningsOnlyTrayItem;
+        private ToolStripMenuItem cloudExcludedTrayItem;
+        private ToolStripMenuItem languageTrayItem;
+
+        private ContextMenuStrip gridMenu;
+        private ToolStripMenuItem ignoreDriveItem;
+        private ToolStripMenuItem clearIgnoredDrivesItem;
+        private ToolStripMenuItem setDriveThresholdItem;
+        private ToolStripMenuItem clearDriveThresholdItem;
+        private ToolStripMenuItem clearDriveThresholdsItem;
+        private ToolStripMenuItem identifyDriveItem;
+        private ToolStripMenuItem stopIdentifyDriveItem;
+        private ToolStripMenuItem smartMappingItem;
+        private ToolStripMenuItem clearSmartMappingItem;
+        private ToolStripMenuItem externalProfileItem;
+        private ToolStripMenuItem rawSmartDataItem;
+        private ToolStripMenuItem columnVisibilityItem;
+        private ToolStripMenuItem resetGridColumnsItem;
+        private ToolStripMenuItem driveTypeOverrideItem;
+        private ToolStripMenuItem connectionOverrideItem;
+        private PartitionRecord gridMenuRecord;
+        private CloudFolderRecord cloudFolderMenuRecord;
+
+        private DataGridView grid;
+        private ChartPanel chart;
+        private Panel chartScroll;
+        private FlowLayoutPanel chartTools;
+        private Label statusLabel;
+        private Label summaryLabel;
+        private Button warningSummaryButton;
+        private Label smartInstallNotice;
+        private CheckBox activeBox;
+        private CheckBox autostartBox;
+        private CheckBox autoEmptyBox;
+        private CheckBox warningsOnlyBox;
+        private CheckBox cloudExcludedBox;
+        private NumericUpDown minGbBox;
+        private NumericUpDown minPercentBox;
+        private ComboBox intervalCombo;
+        private DataGridView cloudFoldersGrid;
+        private Label cloudFoldersLegend;
+        private DataGridView cloudFoldersFullGrid;
+        private Button mainCloudSyncRootsButton;
+
+        private ScanResult currentResult;
+        private List<SmartDeviceSnapshot> currentSmartDevices = new List<SmartDeviceSnapshot>();
+        private List<CloudFolderRecord> currentCloudFolders = new List<CloudFolderRecord>();
+        private bool smartctlMissing;
+        private bool smartAccessDenied;
+        private bool smartScanTimedOut;
+        private bool smartScanSuppressed;
+        private string smartProviderName = "";
+        private string smartProviderDetail = "";
+        private int smartWarningCount;
+        private bool smartBlinkOn;
+        private DateTime smartNoticeVisibleUntil;
+        private bool checking;
+        private DateTime nextCheckAt;
+        private bool updateNoticeShowing;
+        private bool allowExit;
+        private bool trayEventsAttached;
+        private bool applyingGridColumnWidths;
+        private bool applyingSplits;
+        private string externalDriveNote = "";
+        private string consecutiveWarningKey = "";
+        private int consecutiveWarningCount;
+        private string lastWarningKey = "";
+        private DateTime lastWarningAt;
+        private CancellationTokenSource identifyDriveCts;
+
+        private Form cloudFoldersForm;
+        private TableSnapshotForm partitionTableForm;
+        private TableSnapshotForm externalToolSourcesForm;
+        private HtmlReportForm smartChartsForm;
+        private SmartDetailsForm smartDetailsForm;
+        private ExternalTopologyForm externalTopologyForm;
+        private SmartDiagnosticsForm smartDiagnosticsForm;
+        private WarningSummaryForm warningSummaryForm;
+        private MiniChartForm miniChart;
+        private DriveHistoryPreviewForm historyPreview;
+
+        public MainForm(AppSettings settings, Logger logger, bool startMinimized)
         {
-            // The menu is built once with fixed entries. The column and SMART mapping dropdowns
-            // are filled separately, because their contents depend on the grid and the detected
-            // devices.
-            gridMenu = new ContextMenuStrip();
-            ignoreDriveItem = new ToolStripMenuItem(Tr("IgnoreDrive"), null, async (_, _) => await ToggleIgnoredDriveAsync());
-            clearIgnoredDrivesItem = new ToolStripMenuItem(Tr("ClearIgnoredDrives"), null, async (_, _) => await ClearIgnoredDrivesAsync());
-            setDriveThresholdItem = new ToolStripMenuItem(Tr("SetDriveThreshold"), null, async (_, _) => await SetDriveThresholdAsync());
-            clearDriveThresholdItem = new ToolStripMenuItem(Tr("ClearDriveThreshold"), null, async (_, _) => await ClearDriveThresholdAsync());
-            clearDriveThresholdsItem = new ToolStripMenuItem(Tr("ClearDriveThresholds"), null, async (_, _) => await ClearDriveThresholdsAsync());
-            identifyDriveItem = new ToolStripMenuItem(Tr("IdentifyDrive"), null, async (_, _) => await IdentifyDriveAsync());
-            stopIdentifyDriveItem = new ToolStripMenuItem(Tr("StopIdentifyDrive"), null, (_, _) => StopIdentifyDrive());
-            smartMappingItem = new ToolStripMenuItem(Tr("SmartMapping"));
-            clearSmartMappingItem = new ToolStripMenuItem(Tr("ClearSmartMapping"), null, (_, _) => ClearSmartMappingForMenuRecord());
-            externalProfileItem = new ToolStripMenuItem(Tr("ExternalProfile"), null, (_, _) => EditExternalProfileForMenuRecord());
-            rawSmartDataItem = new ToolStripMenuItem(Tr("RawSmartData"), null, (_, _) => ShowRawSmartDataForMenuRecord());
-            columnVisibilityItem = new ToolStripMenuItem(Tr("Columns"));
-            resetGridColumnsItem = new ToolStripMenuItem(Tr("ResetColumns"), null, (_, _) => ResetGridColumns());
-            var autoSizeThisColumnItem = new ToolStripMenuItem(Tr("AutoSizeThisColumn"), null, (_, _) =>
+            this.settings = settings;
+            this.logger = logger;
+            this.startMinimized = startMinimized;
+            scanner = new DiskScanner(logger);
+            Text = "Festplattenwarner " + FestplattenwarnerVersion.Value;
+            StartPosition = FormStartPosition.CenterScreen;
+            MinimumSize = new Size(1000, 640);
+            Size = new Size(1400, 860);
+            Font = new Font("Segoe UI", 9F);
+            BackColor = Color.FromArgb(244, 247, 250);
+            if (startMinimized) WindowState = FormWindowState.Minimized;
+
+            // The first check is due at once; the startup timer runs the first heartbeat soon
+            // after the message loop starts, the heartbeat timer every later one.
+            nextCheckAt = DateTime.Now;
+            BuildUi();
+            BuildTray();
+            RefreshCloudFolders();
+            ApplySettingsToControls();
+            UpdateStatusText();
+            UpdateTrayIcon();
+
+            heartbeatTimer.Tick += async (_, _) => await HeartbeatAsync();
+            startupTimer.Tick += async (_, _) =>
             {
-                // When no cell is selected, null is passed as the column.
-                var column = grid.CurrentCell != null ? grid.Columns[grid.CurrentCell.ColumnIndex] : null;
-                SubWindowStateService.AutoSizeColumnToContent(grid, column);
-                // The widths are saved right away, so an auto-size survives even if the form is
-                // never resized again.
-                SaveGridColumnWidthsNow();
-            }) { ToolTipText = Tr("TipAutoSizeThisColumn") };
-            var autoSizeAllColumnsItem = new ToolStripMenuItem(Tr("AutoSizeAllColumns"), null, (_, _) =>
+                startupTimer.Stop();
+                await HeartbeatAsync();
+                await CheckForUpdatesAsync(false);
+            };
+            updateTimer.Tick += async (_, _) => await CheckForUpdatesAsync(false);
+            blinkTimer.Tick += (_, _) => BlinkSmartInstallNotice();
+            columnSaveTimer.Tick += (_, _) => SaveGridColumnWidthsNow();
+            // After the pointer leaves a drive cell, an unpinned history preview stays while the
+            // pointer is on it (it opens 18 px off the pointer, so Pin is reached that way) and
+            // hides once the pointer has left both.
+            previewHideTimer.Tick += (_, _) =>
             {
-                SubWindowStateService.AutoSizeAllColumnsToContent(grid);
-                SaveGridColumnWidthsNow();
-            }) { ToolTipText = Tr("TipAutoSizeAllColumns") };
-            driveTypeOverrideItem = new ToolStripMenuItem(Tr("DriveTypeOverride"));
-            // An empty kind means Auto, which clears the override. The Tag keeps the kind next to
-            // each entry.
-            AddDriveTypeOverrideItem(Tr("DriveTypeAuto"), "");
-            AddDriveTypeOverrideItem(Tr("DriveTypeLocal"), "Local");
-            AddDriveTypeOverrideItem(Tr("DriveTypeMapped"), "Mapped");
-            AddDriveTypeOverrideItem(Tr("DriveTypeCdDvd"), "CD/DVD");
-            AddDriveTypeOverrideItem(Tr("DriveTypeRam"), "RAM");
-            AddDriveTypeOverrideItem(Tr("DriveTypeDiskette"), "Diskette");
-            AddDriveTypeOverrideItem(Tr("DriveTypeTape"), "Tape");
-            connectionOverrideItem = new ToolStripMenuItem(Tr("ConnectionOverride"));
-            // An empty connection means Auto. The interface names are fixed labels and are not
-            // translated.
-            AddConnectionOverrideItem(Tr("ConnectionAuto"), "");
-            AddConnectionOverrideItem(Tr("CloudConnection"), "Cloud");
-            AddConnectionOverrideItem(Tr("ConnectionLocal"), "Internal");
-            AddConnectionOverrideItem(Tr("ExternalConnection"), "External");
-            AddConnectionOverrideItem("USB", "USB");
-            AddConnectionOverrideItem("UASP", "UASP");
-            AddConnectionOverrideItem("SATA", "SATA");
-            AddConnectionOverrideItem("NVMe", "NVMe");
-            AddConnectionOverrideItem("SCSI", "SCSI");
-            AddConnectionOverrideItem("SAS", "SAS");
-            AddConnectionOverrideItem("IDE", "IDE");
-            AddConnectionOverrideItem(Tr("ConnectionNetwork"), "Network");
-            AddConnectionOverrideItem(Tr("UnknownConnection"), "Unknown");
-            gridMenu.Items.Add(ignoreDriveItem);
-            gridMenu.Items.Add(clearIgnoredDrivesItem);
-            gridMenu.Items.Add(new ToolStripSeparator());
-            gridMenu.Items.Add(setDriveThresholdItem);
-            gridMenu.Items.Add(clearDriveThresholdItem);
-            gridMenu.Items.Add(clearDriveThresholdsItem);
-            gridMenu.Items.Add(new ToolStripSeparator());
-            gridMenu.Items.Add(identifyDriveItem);
-            gridMenu.Items.Add(stopIdentifyDriveItem);
-            gridMenu.Items.Add(smartMappingItem);
-            gridMenu.Items.Add(clearSmartMappingItem);
-            gridMenu.Items.Add(rawSmartDataItem);
-            gridMenu.Items.Add(externalProfileItem);
-            gridMenu.Items.Add(new ToolStripSeparator());
-            gridMenu.Items.Add(columnVisibilityItem);
-            gridMenu.Items.Add(autoSizeThisColumnItem);
-            gridMenu.Items.Add(autoSizeAllColumnsItem);
-            gridMenu.Items.Add(resetGridColumnsItem);
-            gridMenu.Items.Add(new ToolStripSeparator());
-            gridMenu.Items.Add(driveTypeOverrideItem);
-            gridMenu.Items.Add(connectionOverrideItem);
+                if (historyPreview != null && !historyPreview.IsDisposed && historyPreview.Bounds.Contains(Cursor.Position)) return;
+                previewHideTimer.Stop();
+                HideHistoryPreview();
+            };
+            // The panel is rebuilt on every opening, so toggles and the warning count are current;
+            // a menu left open closes by itself after a minute.
+            trayMenu.Opening += (_, _) =>
+            {
+                RebuildTrayMenuPanel();
+                trayCloseTimer.Stop();
+                trayCloseTimer.Start();
+            };
+            trayMenu.ItemClicked += OnTrayMenuItemClicked;
+            trayCloseTimer.Tick += (_, _) =>
+            {
+                trayCloseTimer.Stop();
+                trayMenu.Close();
+            };
+            heartbeatTimer.Start();
+            startupTimer.Start();
+            updateTimer.Start();
+            blinkTimer.Start();
         }
 
-        private void PopulateGridColumnMenu()
+        private string Tr(string key)
         {
-            // The dropdown is rebuilt from scratch on every call. Without the Clear, presets and
-            // columns would pile up as duplicates.
-            columnVisibilityItem.DropDownItems.Clear();
-            columnVisibilityItem.DropDownItems.Add(Tr("ColumnPresetStandard"), null, (_, _) => ApplyGridColumnPreset("standard"));
-            columnVisibilityItem.DropDownItems.Add(Tr("ColumnPresetSmart"), null, (_, _) => ApplyGridColumnPreset("smart"));
-            columnVisibilityItem.DropDownItems.Add(Tr("ColumnPresetBackup"), null, (_, _) => ApplyGridColumnPreset("backup"));
-            columnVisibilityItem.DropDownItems.Add(Tr("ColumnPresetMinimal"), null, (_, _) => ApplyGridColumnPreset("minimal"));
-            columnVisibilityItem.DropDownItems.Add(new ToolStripSeparator());
-            // Items follow DisplayIndex rather than collection order, so the menu matches the
-            // on-screen order after the user drags columns around.
-            foreach (DataGridViewColumn column in grid.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex))
+            return I18n.T(settings, key);
+        }
+
+        /// <summary>
+        /// A start with --minimized or --autostart opens minimised and goes straight to the tray
+        /// once the window exists, so its handle is there for the tray actions that post to it.
+        /// </summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            if (startMinimized) BeginInvoke(new Action(() => HideToTray(false)));
+        }
+
+        protected override void OnResize(EventArgs e)
+        {
+            base.OnResize(e);
+            if (WindowState == FormWindowState.Minimized && Visible) HideToTray(false);
+        }
+
+        /// <summary>
+        /// Closing the window only hides it to the tray; allowExit, set by the Exit command, and
+        /// a shutdown let it really close.
+        /// </summary>
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (!allowExit && e.CloseReason == CloseReason.UserClosing)
             {
-                // Each item captures its own column. It passes the column's visibility at click
-                // time, so a visible column gets hidden and a hidden one gets shown. The Drive
-                // column's item is disabled so the key column can never be hidden. Two-line header
-                // captions are flattened so they fit on one menu line.
-                var item = new ToolStripMenuItem(column.HeaderText.Replace("\r\n", " "), null, (_, _) => SetGridColumnHidden(column.Name, column.Visible))
-                {
-                    Checked = column.Visible,
-                    Enabled = !column.Name.Equals("Drive", StringComparison.OrdinalIgnoreCase),
-                    Tag = column.Name
-                };
-                columnVisibilityItem.DropDownItems.Add(item);
+                e.Cancel = true;
+                HideToTray(true);
+                return;
             }
-            columnVisibilityItem.DropDownItems.Add(new ToolStripSeparator());
-            columnVisibilityItem.DropDownItems.Add(Tr("ResetColumns"), null, (_, _) => ResetGridColumns());
+            SaveGridColumnWidthsNow();
+            notifyIcon.Visible = false;
+            base.OnFormClosing(e);
         }
 
-        private void ApplyGridColumnPreset(string preset)
+        /// <summary>
+        /// The timers and the tray icon live outside the control tree, so they end with the form.
+        /// </summary>
+        protected override void Dispose(bool disposing)
         {
-            // A preset is stored only as the list of hidden columns. An unknown preset yields an
-            // empty list, which shows every column. Normalize runs before saving so the stored CSV
-            // is in the same form as other saves.
-            settings.GridHiddenColumnsCsv = string.Join(",", GridPresetHiddenColumns(preset));
-            settings.Normalize();
-            SettingsStore.Save(settings, logger, "grid-column-preset-" + preset);
+            if (disposing)
+            {
+                foreach (var timer in new[] { heartbeatTimer, startupTimer, updateTimer, blinkTimer, trayCloseTimer, columnSaveTimer, previewHideTimer }) timer.Dispose();
+                notifyIcon.Dispose();
+                trayMenu.Dispose();
+                cloudFolderMenu.Dispose();
+                tips.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void BuildUi()
+        {
+            SuspendLayout();
+            var root = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1, Padding = new Padding(8) };
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
+            root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+            Controls.Add(root);
+
+            var summaryPanel = new Panel { Dock = DockStyle.Fill };
+            summaryLabel = new Label { Location = new Point(4, 4), Size = new Size(800, 44), ForeColor = Color.FromArgb(35, 43, 53), Text = Tr("NoCheckYet") };
+            warningSummaryButton = BuildButton(Tr("WarningSummary"), Tr("WarningSummaryHover"), (_, _) => ShowWarningSummary());
+            warningSummaryButton.Top = 8;
+            warningSummaryButton.Visible = false;
+            summaryPanel.Controls.Add(summaryLabel);
+            summaryPanel.Controls.Add(warningSummaryButton);
+            root.Controls.Add(summaryPanel, 0, 0);
+
+            var mainHorizontalSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
+            var mainVerticalSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical };
+            var rightCloudSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
+            mainHorizontalSplit.Panel1.Controls.Add(mainVerticalSplit);
+            mainVerticalSplit.Panel2.Controls.Add(rightCloudSplit);
+            root.Controls.Add(mainHorizontalSplit, 0, 1);
+
+            var left = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
+            var buttons = BuildButtonPanel();
+            left.Controls.Add(buttons);
+            left.Controls.Add(BuildSettingsPanel());
+            mainVerticalSplit.Panel1.Controls.Add(left);
+            rightCloudSplit.Panel1.Controls.Add(BuildCloudPanel());
+            BuildGrid();
+            rightCloudSplit.Panel2.Controls.Add(grid);
+            mainHorizontalSplit.Panel2.Controls.Add(BuildChartArea());
+
+            var statusRow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
+            statusLabel = new Label { AutoSize = true, Margin = new Padding(0, 6, 16, 0), ForeColor = Color.FromArgb(82, 93, 106), Text = Tr("NoCheckYet") };
+            smartInstallNotice = new Label { AutoSize = true, Visible = false, Cursor = Cursors.Hand, Padding = new Padding(6, 3, 6, 3), Margin = new Padding(0, 2, 0, 0) };
+            smartInstallNotice.Click += (_, _) => StartSmartmontoolsInstall(true);
+            statusRow.Controls.Add(statusLabel);
+            statusRow.Controls.Add(smartInstallNotice);
+            root.Controls.Add(statusRow, 0, 2);
+
+            AttachSplit(mainHorizontalSplit, () => settings.MainHorizontalSplitPermille, value => settings.MainHorizontalSplitPermille = value);
+            AttachSplit(mainVerticalSplit, () => settings.MainVerticalSplitPermille, value => settings.MainVerticalSplitPermille = value);
+            AttachSplit(rightCloudSplit, () => settings.RightCloudSplitPermille, value => settings.RightCloudSplitPermille = value);
+            BuildGridMenu();
+            ResumeLayout(true);
+        }
+
+        /// <summary>
+        /// The settings are stored in thousandths of the available size; the position follows the
+        /// stored share whenever the split is resized, and a drag by the user is saved.
+        /// </summary>
+        private void AttachSplit(SplitContainer split, Func<int> read, Action<int> write)
+        {
+            void Apply()
+            {
+                int size = split.Orientation == Orientation.Vertical ? split.Width : split.Height;
+                if (size <= split.SplitterWidth + 50) return;
+                applyingSplits = true;
+                try
+                {
+                    split.SplitterDistance = Math.Max(25, Math.Min(size - split.SplitterWidth - 25, size * read() / 1000));
+                }
+                finally
+                {
+                    applyingSplits = false;
+                }
+            }
+            split.SizeChanged += (_, _) => Apply();
+            split.SplitterMoved += (_, _) =>
+            {
+                int size = split.Orientation == Orientation.Vertical ? split.Width : split.Height;
+                if (applyingSplits || size <= 0) return;
+                int permille = split.SplitterDistance * 1000 / size;
+                if (Math.Abs(permille - read()) <= 2) return;
+                write(permille);
+                settings.Normalize();
+                SettingsStore.Save(settings, logger, "main-split");
+            };
+            Apply();
+        }
+
+        private Control BuildSettingsPanel()
+        {
+            var panel = new Panel { Dock = DockStyle.Top, Height = 372, BackColor = Color.White, Padding = new Padding(4) };
+            var title = new Label { Text = Tr("Settings"), Location = new Point(8, 8), Size = new Size(150, 22), Font = new Font("Segoe UI", 10F, FontStyle.Bold), ForeColor = Color.FromArgb(35, 43, 53) };
+            var body = new Panel { Location = new Point(0, 32), Size = new Size(300, 340) };
+            var toggle = BuildButton(Tr(settings.SettingsPanelCollapsed ? "ExpandSettings" : "CollapseSettings"), Tr("Settings"), null);
+            toggle.Location = new Point(160, 4);
+            panel.Controls.Add(title);
+            panel.Controls.Add(toggle);
+            panel.Controls.Add(body);
+
+            AddLabel(body, Tr("WarnGb"), 0);
+            minGbBox = new NumericUpDown { Location = new Point(8, 20), Width = 120, Maximum = 100000, DecimalPlaces = 1 };
+            body.Controls.Add(minGbBox);
+            AddLabel(body, Tr("WarnPct"), 50);
+            minPercentBox = new NumericUpDown { Location = new Point(8, 70), Width = 120, Maximum = 100, DecimalPlaces = 1 };
+            body.Controls.Add(minPercentBox);
+            AddLabel(body, Tr("Interval"), 100);
+            intervalCombo = new ComboBox { Location = new Point(8, 120), Width = 160, DropDownStyle = ComboBoxStyle.DropDownList };
+            body.Controls.Add(intervalCombo);
+            activeBox = AddCheck(body, Tr("Active"), 154, Tr("Active"));
+            autostartBox = AddCheck(body, Tr("StartWithWindows"), 178, Tr("StartWithWindows"));
+            autoEmptyBox = AddCheck(body, Tr("AutoEmpty"), 202, Tr("AutoEmpty"));
+            warningsOnlyBox = AddCheck(body, Tr("ShowWarningsOnly"), 226, Tr("TipShowWarningsOnly"));
+            cloudExcludedBox = AddCheck(body, Tr("ExcludeCloudDrives"), 250, Tr("TipExcludeCloudDrives"));
+            var save = BuildButton(Tr("Save"), Tr("Save"), (_, _) => SaveSettingsFromControls("settings-panel"));
+            save.Location = new Point(8, 284);
+            body.Controls.Add(save);
+
+            void ApplyCollapsed()
+            {
+                body.Visible = !settings.SettingsPanelCollapsed;
+                panel.Height = settings.SettingsPanelCollapsed ? 38 : 372;
+                toggle.Text = Tr(settings.SettingsPanelCollapsed ? "ExpandSettings" : "CollapseSettings");
+                toggle.Width = Math.Max(54, TextRenderer.MeasureText(toggle.Text, Font).Width + 16);
+            }
+            toggle.Click += (_, _) =>
+            {
+                settings.SettingsPanelCollapsed = !settings.SettingsPanelCollapsed;
+                settings.Normalize();
+                SettingsStore.Save(settings, logger, "settings-panel-collapsed");
+                ApplyCollapsed();
+            };
+            ApplyCollapsed();
+            return panel;
+        }
+
+        private Control BuildButtonPanel()
+        {
+            var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(4, 8, 4, 4), AutoScroll = true };
+            void Caption(string text)
+            {
+                var label = new Label { Text = text, AutoSize = true, Margin = new Padding(2, 10, 0, 2), Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Color.FromArgb(82, 93, 106) };
+                panel.Controls.Add(label);
+                panel.SetFlowBreak(label, true);
+            }
+            void Add(string key, string tipKey, Action action)
+            {
+                panel.Controls.Add(BuildButton(Tr(key), Tr(tipKey), (_, _) => action()));
+            }
+            Add("CheckNow", "SmartRecheckHover", () => RunCheckAsync(true));
+            Add("PartitionTable", "PartitionTable", ShowPartitionTable);
+            Add("SmartSources", "SmartSourcesHover", ShowSmartDiagnostics);
+            Add("DiskAnalyzerSources", "DiskAnalyzerSourcesHover", ShowDiskAnalyzerSources);
+            Add("MiniChart", "MiniChart", ShowMiniChart);
+            Add("CloudFolders", "CloudFoldersOpenTip", ShowCloudFolders);
+            Caption(Tr("Export"));
+            Add("ExportTable", "ExportTable", ExportTable);
+            Add("CopyTable", "CopyTable", CopyTable);
+            Add("ExportChart", "ExportChart", ExportChart);
+            Add("CopyChart", "CopyChart", CopyChart);
+            Add("ExportHistory", "ExportHistory", ExportHistory);
+            Add("ExportForecastTable", "ExportForecastTable", ExportForecastTable);
+            Add("ExportAllSmartCharts", "ExportAllSmartChartsHover", ExportAllSmartChartsHtml);
+            Add("ExportSelfTest", "ExportSelfTestHover", RunExportSelfTest);
+            Caption(Tr("File"));
+            Add("DataFolder", "DataFolder", () => OpenFolder(RuntimePaths.Root));
+            return panel;
+        }
+
+        private Control BuildChartArea()
+        {
+            chartScroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White };
+            chart = new ChartPanel { Location = new Point(0, 0) };
+            chart.ScaleModeChanged += OnChartScaleModeChanged;
+            chart.SetData(currentResult, settings);
+            chartTools = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, BackColor = Color.White, Padding = Padding.Empty, Margin = Padding.Empty };
+            AddChartToolButton("PNG", "PNG: " + Tr("ExportChart"), () => ExportChartQuick(".png"));
+            AddChartToolButton("JPG", "JPG: " + Tr("ExportChart"), () => ExportChartQuick(".jpg"));
+            AddChartToolButton("BMP", "BMP: " + Tr("ExportChart"), () => ExportChartQuick(".bmp"));
+            AddChartToolButton("SVG", "SVG: " + Tr("ExportChart"), () => ExportChartQuick(".svg"));
+            AddChartToolButton("\u2750", Tr("CopyChart"), CopyChart);
+            chartScroll.Controls.Add(chartTools);
+            chartScroll.Controls.Add(chart);
+            chartScroll.Resize += (_, _) => UpdateChartBoxSize();
+            chartScroll.Scroll += (_, _) => PositionChartTools();
+            UpdateChartBoxSize();
+            return chartScroll;
+        }
+
+        private Control BuildCloudPanel()
+        {
+            var panel = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1, BackColor = Color.White };
+            panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(2), Margin = Padding.Empty };
+            toolbar.Controls.Add(new Label { Text = Tr("CloudFolders"), AutoSize = true, Margin = new Padding(2, 10, 6, 0), Font = new Font("Segoe UI", 9F, FontStyle.Bold) });
+            toolbar.Controls.Add(BuildButton(Tr("RefreshShort"), Tr("CloudFoldersRefreshTip"), (_, _) => RefreshCloudFolders()));
+            toolbar.Controls.Add(BuildButton("+", Tr("CloudFolderAddTip"), (_, _) => AddManualCloudFolder()));
+            cloudFilterButtons = CloudFilterDefinitions().Select(d => BuildCloudFilterButton(d.Item1, d.Item2, d.Item3, () => FillCloudFolderGrid(cloudFoldersGrid, true))).ToList();
+            toolbar.Controls.AddRange(cloudFilterButtons.ToArray());
+            cloudOnlySyncRootButtons.Remove(mainCloudSyncRootsButton);
+            mainCloudSyncRootsButton = BuildCloudOnlySyncRootsButton(() => FillCloudFolderGrid(cloudFoldersGrid, true));
+            cloudOnlySyncRootButtons.Add(mainCloudSyncRootsButton);
+            toolbar.Controls.Add(mainCloudSyncRootsButton);
+            panel.Controls.Add(toolbar, 0, 0);
+
+            cloudFoldersGrid = BuildCloudFoldersGrid(true);
+            cloudFoldersGrid.Dock = DockStyle.Fill;
+            cloudFoldersGrid.CellDoubleClick += (_, _) => ShowCloudFolders();
+            cloudFoldersGrid.CellMouseDown += OnCloudFolderMouseDown;
+            tips.SetToolTip(cloudFoldersGrid, Tr("CloudFoldersOpenTip"));
+            panel.Controls.Add(cloudFoldersGrid, 0, 1);
+            cloudFoldersLegend = new Label { AutoSize = true, MaximumSize = new Size(600, 0), ForeColor = Color.FromArgb(82, 93, 106), Margin = new Padding(4), Text = Tr("CloudFolderLegend") };
+            panel.Controls.Add(cloudFoldersLegend, 0, 2);
+            RefreshCloudFilterButtonStyles();
+            return panel;
+        }
+
+        private void BuildGrid()
+        {
+            grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToOrderColumns = true, MultiSelect = true };
+            TableSnapshotForm.StyleGrid(grid);
+            // The order is the value order of UpdateGrid's Rows.Add.
+            AddGridColumn("Drive", Tr("Partition"), 74, "TipDrive", false);
+            AddGridColumn("Label", "Name", 150, "TipName", false);
+            AddGridColumn("Fs", Tr("Type"), 70, "TipType", false);
+            AddGridColumn("Total", Tr("TotalGb"), 76, "TipTotal", true);
+            AddGridColumn("Free", Tr("FreeGb"), 76, "TipFree", true);
+            AddGridColumn("FreePct", Tr("FreePct"), 62, "TipFreePct", true);
+            AddGridColumn("Recycle", Tr("RecycleGb"), 70, "TipRecycle", true);
+            AddGridColumn("RecycleItems", Tr("Objects"), 70, "TipRecycleItems", true);
+            AddGridColumn("Physical", Tr("PhysicalDisk"), 170, "TipPhysicalDisk", false);
+            AddGridColumn("Connection", Tr("Connection"), 100, "TipConnection", false);
+            AddGridColumn("Port", Tr("Port"), 120, "TipPort", false);
+            AddGridColumn("SmartHealth", Tr("SmartHealth"), 90, "TipSmartHealth", true);
+            AddGridColumn("SmartTemp", Tr("SmartTemp"), 56, "TipSmartTemp", true);
+            AddGridColumn("SmartRisk", Tr("SmartRisk"), 80, "TipSmartRisk", true);
+            AddGridColumn("SmartChange", Tr("SmartChange"), 140, "TipSmartChange", false);
+            AddGridColumn("SmartMapping", Tr("MappingTrust"), 90, "TipMappingTrust", false);
+            AddGridColumn("Status", Tr("Status"), 160, "TipStatus", false);
+            AddGridColumn("ScanMs", Tr("ScanMs"), 64, "TipScanMs", true);
+            AddGridColumn("Forecast", Tr("Forecast"), 150, "TipForecast", false);
+            grid.CellClick += OnGridCellClick;
+            grid.CellDoubleClick += OnGridCellDoubleClick;
+            grid.CellMouseEnter += OnGridCellMouseEnter;
+            grid.CellMouseLeave += (_, _) =>
+            {
+                grid.Cursor = Cursors.Default;
+                previewHideTimer.Stop();
+                previewHideTimer.Start();
+            };
+            grid.CellMouseDown += OnGridCellMouseDown;
+            grid.SortCompare += OnGridSortCompare;
+            grid.ColumnWidthChanged += (_, _) => ScheduleGridColumnWidthSave();
+            ApplyGridColumnWidths();
             ApplyGridColumnVisibility();
         }
 
-        private static IEnumerable<string> GridPresetHiddenColumns(string preset)
+        private void AddGridColumn(string name, string header, int width, string tipKey, bool numeric)
         {
-            // A null preset is treated as an empty string, and the match is case-insensitive.
-            // Anything unrecognised falls to default and hides nothing.
-            switch ((preset ?? "").ToLowerInvariant())
+            var column = grid.Columns[grid.Columns.Add(name, header)];
+            column.Width = width;
+            column.MinimumWidth = 34;
+            column.ToolTipText = Tr(tipKey);
+            column.SortMode = DataGridViewColumnSortMode.Automatic;
+            column.HeaderCell.Style.WrapMode = DataGridViewTriState.True;
+            var alignment = numeric ? DataGridViewContentAlignment.TopRight : DataGridViewContentAlignment.TopLeft;
+            column.DefaultCellStyle.Alignment = numeric ? DataGridViewContentAlignment.MiddleRight : DataGridViewContentAlignment.MiddleLeft;
+            column.HeaderCell.Style.Alignment = alignment;
+            gridDefaultWidths[name] = width;
+        }
+
+        /// <summary>
+        /// Hidden columns come from the settings; the Drive column always stays, so the grid never
+        /// ends up without a key column.
+        /// </summary>
+        private void ApplyGridColumnVisibility()
+        {
+            List<string> hidden = settings.ParseGridHiddenColumns();
+            foreach (DataGridViewColumn column in grid.Columns)
             {
-                case "smart":
-                    return new[] { "Fs", "Total", "Free", "FreePct", "Recycle", "RecycleItems", "Status", "ScanMs", "Forecast" };
-                case "backup":
-                    return new[] { "Fs", "Recycle", "RecycleItems", "SmartHealth", "SmartTemp", "SmartChange", "SmartMapping", "ScanMs" };
-                case "minimal":
-                    return new[] { "Fs", "Total", "Free", "Recycle", "RecycleItems", "Physical", "Connection", "Port", "SmartHealth", "SmartTemp", "SmartChange", "SmartMapping", "ScanMs" };
-                default:
-                    return Array.Empty<string>();
+                column.Visible = column.Name == "Drive" || !hidden.Contains(column.Name, StringComparer.OrdinalIgnoreCase);
             }
         }
 
-        private void AddDriveTypeOverrideItem(string label, string kind)
+        private void SetGridColumnHidden(string columnName, bool hidden)
         {
-            var item = new ToolStripMenuItem(label, null, async (_, _) => await SetDriveTypeOverrideAsync(kind))
-            {
-                Tag = kind
-            };
-            driveTypeOverrideItem.DropDownItems.Add(item);
-        }
-
-        private void AddConnectionOverrideItem(string label, string connection)
-        {
-            var item = new ToolStripMenuItem(label, null, async (_, _) => await SetConnectionOverrideAsync(connection))
-            {
-                Tag = connection
-            };
-            connectionOverrideItem.DropDownItems.Add(item);
-        }
-
-        private void PopulateSmartMappingMenu(PartitionRecord record)
-        {
-            smartMappingItem.DropDownItems.Clear();
-            // The dropdown is still filled with the Auto entry when no SMART devices exist, but it
-            // stays disabled so nothing can be picked.
-            smartMappingItem.Enabled = currentSmartDevices.Count > 0;
-            SmartMappingOverride current = settings.GetSmartMappingOverride(record.Drive);
-            var autoItem = new ToolStripMenuItem(Tr("SmartMappingAuto"), null, (_, _) => ClearSmartMapping(record))
-            {
-                Checked = current == null
-            };
-            smartMappingItem.DropDownItems.Add(autoItem);
-            smartMappingItem.DropDownItems.Add(new ToolStripSeparator());
-            // Devices without a physical drive index sort after all indexed ones. Ties are ordered
-            // by device spec, ignoring case, so the order stays stable between openings.
-            foreach (SmartDeviceSnapshot device in currentSmartDevices.OrderBy(d => d.PhysicalDriveIndex ?? int.MaxValue).ThenBy(d => d.DeviceSpec, StringComparer.OrdinalIgnoreCase))
-            {
-                var item = new ToolStripMenuItem(SmartDeviceMenuText(device), null, (_, _) => SaveSmartMapping(record, device, "manual"))
-                {
-                    Tag = device,
-                    Checked = current != null && SmartMappingMatches(current, device)
-                };
-                smartMappingItem.DropDownItems.Add(item);
-            }
-        }
-
-        private void SaveSmartMapping(PartitionRecord record, SmartDeviceSnapshot device, string trust)
-        {
-            settings.SetSmartMappingOverride(record.Drive, device, trust);
+            if (!grid.Columns.Contains(columnName)) return;
+            // Hiding the last visible column is refused, which keeps the grid from ending up empty.
+            if (hidden && grid.Columns.Cast<DataGridViewColumn>().Count(c => c.Visible) <= 1) return;
+            settings.SetGridColumnHidden(columnName, hidden);
             settings.Normalize();
-            SettingsStore.Save(settings, logger, "smart-mapping");
-            // currentResult is null until the first check has finished. In that case the mapping
-            // is saved without refreshing the grid.
-            if (currentResult != null)
-            {
-                UpdateGrid(currentResult);
-            }
-
-            MessageBox.Show(string.Format(Tr("SmartMappingSaved"), DriveDisplayName(record), SmartDeviceMenuText(device)), Tr("SmartMapping"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            SettingsStore.Save(settings, logger, "grid-hidden-columns");
+            ApplyGridColumnVisibility();
         }
 
-        private void ClearSmartMapping(PartitionRecord record)
+        /// <summary>
+        /// Shows every column again at the width it was built with and forgets the stored widths
+        /// and hidden columns.
+        /// </summary>
+        private void ResetGridColumns()
         {
-            settings.ClearSmartMappingOverride(record.Drive);
+            settings.GridColumnWidthsCsv = "";
+            settings.GridHiddenColumnsCsv = "";
             settings.Normalize();
-            SettingsStore.Save(settings, logger, "smart-mapping-clear");
-            if (currentResult != null)
-            {
-                UpdateGrid(currentResult);
-            }
-        }
-
-        private void ClearSmartMappingForMenuRecord()
-        {
-            if (gridMenuRecord == null) return;
-            ClearSmartMapping(gridMenuRecord);
-        }
-
-        private void EditExternalProfileForMenuRecord()
-        {
-            // Profiles apply only to external physical drives. For any other record, or when no
-            // row was right-clicked, the item does nothing.
-            if (gridMenuRecord == null || !gridMenuRecord.IsExternalPhysical) return;
-            using (var dialog = new ExternalDriveProfileDialog(settings, gridMenuRecord))
-            {
-                // Cancelling the dialog leaves the settings untouched and skips both the save and
-                // the recheck.
-                if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                settings.SetExternalProfile(gridMenuRecord, dialog.DisplayNameValue, dialog.MinFreeGbValue, dialog.MinFreePercentValue, dialog.TemperatureWarningCValue, dialog.CustomSpaceThreshold, dialog.CustomTemperatureThreshold, dialog.BackupExpected, dialog.MissingWarningDaysValue, dialog.BackupScheduleValue);
-                settings.Normalize();
-                SettingsStore.Save(settings, logger, "external-profile");
-                // A fresh check runs because the new thresholds and backup schedule change which
-                // warnings apply. The call is not awaited, so the dialog closes at once.
-                RunCheckAsync(true);
-            }
-        }
-
-        private void ShowRawSmartDataForMenuRecord()
-        {
-            if (gridMenuRecord == null) return;
-            SmartDeviceSnapshot device = FindSmartDevice(gridMenuRecord);
-            // Nothing opens when the drive has no SMART device.
-            if (device == null) return;
-            // The raw-data window is modeless and owned by this form, so it is not wrapped in
-            // using. Activate brings it to the front when it is shown.
-            var dialog = new SmartRawDataForm(settings.Language, DriveDisplayName(gridMenuRecord), device);
-            dialog.Show(this);
-            dialog.Activate();
-        }
-
-        internal static string SmartDeviceMenuText(SmartDeviceSnapshot device)
-        {
-            var parts = new List<string>();
-            if (device.PhysicalDriveIndex.HasValue)
-            {
-                parts.Add("Disk #" + device.PhysicalDriveIndex.Value.ToString(CultureInfo.InvariantCulture));
-            }
-            if (!string.IsNullOrWhiteSpace(device.SourceId))
-            {
-                parts.Add(device.SourceId);
-            }
-            // Long texts are cut to 45 characters plus "...". A 60-character spec therefore
-            // becomes 48 characters, and no spec ever exceeds 48.
-            string spec = device.DeviceSpec.Replace("HDS: ", "").Trim();
-            if (spec.Length > 48) spec = spec.Substring(0, 45) + "...";
-            parts.Add(spec);
-            if (!string.IsNullOrWhiteSpace(device.Interface))
-            {
-                // The same rule applies here: an interface over 28 characters is cut to 25 plus
-                // "...", which is exactly 28.
-                parts.Add(device.Interface.Length > 28 ? device.Interface.Substring(0, 25) + "..." : device.Interface);
-            }
-            // Blank parts are dropped so there are no empty segments between separators, for
-            // example when the spec is empty after stripping its prefix.
-            return string.Join(" | ", parts.Where(p => !string.IsNullOrWhiteSpace(p)));
-        }
-
-        private void BuildTray()
-        {
-            trayMenu.Items.Clear();
-            // CheckOnClick is off, so a click never flips the check mark by itself. The mark is
-            // set only by RefreshTrayChecks.
-            activeTrayItem = new ToolStripMenuItem(Tr("Active"), null, (_, _) => ToggleActive()) { CheckOnClick = false };
-            autostartTrayItem = new ToolStripMenuItem(Tr("StartWithWindows"), null, (_, _) => ToggleAutostart()) { CheckOnClick = false };
-            autoEmptyTrayItem = new ToolStripMenuItem(Tr("AutoEmpty"), null, (_, _) => ToggleAutoEmpty()) { CheckOnClick = false };
-            quietHoursTrayItem = new ToolStripMenuItem(Tr("QuietHours"), null, (_, _) => ToggleQuietHours()) { CheckOnClick = false };
-            monthlyReportTrayItem = new ToolStripMenuItem(Tr("MonthlyReport"), null, (_, _) => ToggleMonthlyReport()) { CheckOnClick = false };
-            externalMissingWarningsTrayItem = new ToolStripMenuItem(Tr("ExternalMissingWarnings"), null, (_, _) => ToggleExternalMissingWarnings()) { CheckOnClick = false };
-            externalChangeNotificationsTrayItem = new ToolStripMenuItem(Tr("ExternalChangeNotifications"), null, (_, _) => ToggleExternalChangeNotifications()) { CheckOnClick = false };
-            externalProfilesTrayItem = new ToolStripMenuItem(Tr("ExternalProfiles"), null, (_, _) => ShowExternalProfiles());
-            externalTopologyTrayItem = new ToolStripMenuItem(Tr("ExternalTopology"), null, (_, _) => ShowExternalTopology());
-            smartWarningsTrayItem = new ToolStripMenuItem(Tr("SmartWarnings"), null, (_, _) => ToggleSmartWarnings()) { CheckOnClick = false };
-            smartInstallTrayItem = new ToolStripMenuItem(Tr("InstallSmartmontools"), null, (_, _) => StartSmartmontoolsInstall(true));
-            smartUninstallTrayItem = new ToolStripMenuItem(Tr("UninstallSmartmontools"), null, (_, _) => StartSmartmontoolsUninstall());
-            smartRecheckAdminTrayItem = new ToolStripMenuItem(Tr("SmartRecheckAdmin"), null, (_, _) => StartSmartAdminCheck());
-            smartReportTrayItem = new ToolStripMenuItem(Tr("SmartReport"), null, (_, _) => CreateSmartReport());
-            smartDetailsTrayItem = new ToolStripMenuItem(Tr("SmartDetails"), null, (_, _) => ShowSmartDetails());
-            smartThresholdsTrayItem = new ToolStripMenuItem(Tr("SmartThresholds"), null, (_, _) => ConfigureSmartThresholds());
-            smartRecheckTrayItem = new ToolStripMenuItem(Tr("SmartRecheck"), null, async (_, _) => await RunCheckAsync(true));
-            smartDiagnosticsTrayItem = new ToolStripMenuItem(Tr("SmartDiagnostics"), null, (_, _) => ShowSmartDiagnostics());
-            smartReportTrayItem.ToolTipText = Tr("SmartReportHover");
-            smartDetailsTrayItem.ToolTipText = Tr("SmartDetailsHover");
-            smartThresholdsTrayItem.ToolTipText = Tr("SmartThresholdsHover");
-            smartRecheckTrayItem.ToolTipText = Tr("SmartRecheckHover");
-            smartRecheckAdminTrayItem.ToolTipText = Tr("SmartRecheckAdminHover");
-            smartDiagnosticsTrayItem.ToolTipText = Tr("SmartDiagnosticsHover");
-            warningSummaryTrayItem = new ToolStripMenuItem(Tr("WarningSummary"), null, (_, _) => ShowWarningSummary()) { ToolTipText = Tr("WarningSummaryHover") };
-            warningsOnlyTrayItem = new ToolStripMenuItem(Tr("ShowWarningsOnly"), null, (_, _) => ToggleWarningsOnly()) { CheckOnClick = false };
-            cloudExcludedTrayItem = new ToolStripMenuItem(Tr("ExcludeCloudDrives"), null, (_, _) => ToggleCloudExcluded()) { CheckOnClick = false };
-            languageTrayItem = new ToolStripMenuItem(Tr("Language"));
-            languageTrayItem.DropDownItems.Add(new ToolStripMenuItem(Tr("German"), null, (_, _) => SetLanguage("de")) { Checked = settings.Language == "de" });
-            languageTrayItem.DropDownItems.Add(new ToolStripMenuItem(Tr("English"), null, (_, _) => SetLanguage("en")) { Checked = settings.Language == "en" });
-
-            notifyIcon.ContextMenuStrip = trayMenu;
-            notifyIcon.Text = "Festplattenwarner";
-            notifyIcon.Visible = true;
-
-            // BuildTray can run more than once, since it clears and recreates the items. The flag
-            // keeps the notify-icon handlers from being attached again, which would open windows
-            // twice per click.
-            if (!trayEventsAttached)
-            {
-                trayEventsAttached = true;
-                notifyIcon.DoubleClick += (_, _) => ShowMainWindow();
-                notifyIcon.MouseClick += (_, e) =>
-                {
-                    // Only a left click opens the mini chart. A right click is left to the context
-                    // menu.
-                    if (e.Button == MouseButtons.Left)
-                    {
-                        ShowMiniChart();
-                    }
-                };
-            }
-
-            RefreshTrayChecks();
-            RebuildTrayMenuPanel();
-        }
-
-        private void RebuildTrayMenuPanel()
-        {
-            // This returns early until BuildTray has created the tray items, because the sections
-            // are built from them.
-            if (activeTrayItem == null) return;
-            // Check states are refreshed first so the new panel shows the current toggles.
-            RefreshTrayChecks();
-            // The whole tray menu is one hosted panel, not a list of menu items. The items created
-            // in BuildTray are handed to the panel through the sections instead of being added to
-            // trayMenu directly.
-            var panel = new TrayMenuPanel(BuildTrayMenuSections(), settings.Language);
-            // AutoSize is off and the size is copied from the panel, so the menu is exactly as
-            // large as the panel and has no extra margin or padding.
-            var host = new ToolStripControlHost(panel)
-            {
-                AutoSize = false,
-                Size = panel.Size,
-                Margin = Padding.Empty,
-                Padding = Padding.Empty
-            };
-
-            // Layout is suspended so the menu does not lay out while it is empty between Clear and
-            // Add. The finally block resumes layout even if adding fails.
-            trayMenu.SuspendLayout();
+            SettingsStore.Save(settings, logger, "grid-columns-reset");
+            applyingGridColumnWidths = true;
             try
             {
-                // The previous panel and its host are disposed, so rebuilds leave no handles
-                // behind.
-                var previous = trayMenu.Items.Cast<ToolStripItem>().ToList();
-                trayMenu.Items.Clear();
-                trayMenu.Items.Add(host);
-                previous.ForEach(item => item.Dispose());
+                foreach (DataGridViewColumn column in grid.Columns)
+                {
+                    column.Visible = true;
+                    if (gridDefaultWidths.TryGetValue(column.Name, out int width)) column.Width = width;
+                }
             }
             finally
             {
-                trayMenu.ResumeLayout();
+                applyingGridColumnWidths = false;
+            }
+        }
+
+        /// <summary>
+        /// The flag keeps applying the stored widths from scheduling a save of the same widths.
+        /// </summary>
+        private void ApplyGridColumnWidths()
+        {
+            applyingGridColumnWidths = true;
+            try
+            {
+                Dictionary<string, int> widths = SmartDetailsForm.ParseColumnWidths(settings.GridColumnWidthsCsv);
+                foreach (DataGridViewColumn column in grid.Columns)
+                {
+                    if (widths.TryGetValue(column.Name, out int width)) column.Width = Math.Max(column.MinimumWidth, Math.Min(1400, width));
+                }
+            }
+            finally
+            {
+                applyingGridColumnWidths = false;
+            }
+        }
+
+        /// <summary>
+        /// A drag saves once it has been still for the timer's interval, not on every pixel.
+        /// </summary>
+        private void ScheduleGridColumnWidthSave()
+        {
+            if (applyingGridColumnWidths || grid.Columns.Count == 0) return;
+            columnSaveTimer.Stop();
+            columnSaveTimer.Start();
+        }
+
+        /// <summary>
+        /// Writes Name=Width in display order; unchanged widths are not saved again.
+        /// </summary>
+        private void SaveGridColumnWidthsNow()
+        {
+            columnSaveTimer.Stop();
+            if (applyingGridColumnWidths || grid == null || grid.Columns.Count == 0) return;
+            string text = string.Join(";", grid.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).Select(c => c.Name + "=" + c.Width.ToString(CultureInfo.InvariantCulture)));
+            if (text.Equals(settings.GridColumnWidthsCsv, StringComparison.Ordinal)) return;
+            settings.GridColumnWidthsCsv = text;
+            settings.Normalize();
+            SettingsStore.Save(settings, logger, "grid-column-widths");
+        }
+
+        /// <summary>
+        /// The status filters in the order of the settings' keys: key, label and tooltip.
+        /// </summary>
+        private IEnumerable<Tuple<string, string, string>> CloudFilterDefinitions()
+        {
+            bool de = settings.Language == "de";
+            yield return Tuple.Create("running", de ? "Läuft" : "Running", de ? "Ordner, deren Provider-Prozess läuft" : "Folders whose provider process is running");
+            yield return Tuple.Create("installed", de ? "Installiert" : "Installed", Tr("TipCloudInstalled"));
+            yield return Tuple.Create("historical", de ? "Historisch" : "Historical", Tr("TipCloudHistorical"));
+            yield return Tuple.Create("missing", de ? "Fehlt" : "Missing", de ? "Ordner, die nicht (mehr) existieren" : "Folders that do not exist (any more)");
+            yield return Tuple.Create("drive", de ? "Laufwerk" : "Drive", de ? "Cloud-Laufwerksbuchstaben" : "Cloud drive letters");
+            yield return Tuple.Create("unknown", de ? "Unbekannt" : "Unknown", de ? "Cloud-Spuren ohne bekannten Provider" : "Cloud traces without a known provider");
+        }
+
+        private Button BuildCloudFilterButton(string key, string text, string toolTip, Action refresh)
+        {
+            var button = BuildButton(text, toolTip, (_, _) =>
+            {
+                settings.SetCloudFolderStatusFilter(key, !settings.ParseCloudFolderStatusFilters().Contains(key));
+                settings.Normalize();
+                SettingsStore.Save(settings, logger, "cloud-folder-filter");
+                refresh();
+                RefreshCloudFilterButtonStyles();
+            });
+            button.Tag = key;
+            return button;
+        }
+
+        private Button BuildCloudOnlySyncRootsButton(Action refresh)
+        {
+            return BuildButton(Tr("CloudOnlySyncRoots"), Tr("CloudOnlySyncRootsHover"), (_, _) =>
+            {
+                settings.CloudFolderOnlySyncRoots = !settings.CloudFolderOnlySyncRoots;
+                settings.Normalize();
+                SettingsStore.Save(settings, logger, "cloud-folder-only-sync-roots");
+                refresh();
+                RefreshCloudFilterButtonStyles();
+            });
+        }
+
+        /// <summary>
+        /// The compact grid shows provider, folder and status; the full one every column. Column
+        /// names follow the value order of FillCloudFolderGrid.
+        /// </summary>
+        private DataGridView BuildCloudFoldersGrid(bool compact)
+        {
+            var table = new DataGridView { MultiSelect = false };
+            TableSnapshotForm.StyleGrid(table);
+            var definitions = CloudFolderTableColumns().ToDictionary(c => c.Name);
+            var names = compact
+                ? new[] { "Provider", "Folder", "Status" }
+                : new[] { "Provider", "Folder", "Status", "Source", "Type", "Confidence", "Installed", "Historical", "Exists", "ProviderProcess", "LocalCache", "CheckedAt" };
+            foreach (var definition in names.Select(n => definitions[n]))
+            {
+                var column = table.Columns[table.Columns.Add(definition.Name, definition.Header)];
+                column.Width = compact ? Math.Min(definition.Width, definition.Name == "Folder" ? 220 : 110) : definition.Width;
+                column.MinimumWidth = definition.MinimumWidth;
+                column.ToolTipText = definition.ToolTip;
+                column.SortMode = DataGridViewColumnSortMode.Automatic;
+            }
+            table.SortCompare += OnCloudFolderSortCompare;
+            return table;
+        }
+
+        /// <summary>
+        /// With no status filter every folder is listed; otherwise a folder passes when any active
+        /// filter matches it. "Only sync roots" further hides pure name matches, historical traces
+        /// and missing folders, keeping cloud drives.
+        /// </summary>
+        private bool CloudFolderMatchesActiveFilters(CloudFolderRecord folder)
+        {
+            if (settings.CloudFolderOnlySyncRoots && !folder.IsCloudDrive && (folder.IsEvidenceOnly || folder.IsHistorical || !folder.FolderExists))
+            {
+                return false;
+            }
+            HashSet<string> filters = settings.ParseCloudFolderStatusFilters();
+            return filters.Count == 0 ||
+                   (filters.Contains("running") && folder.ProviderRunning) ||
+                   (filters.Contains("installed") && folder.IsInstalled) ||
+                   (filters.Contains("historical") && folder.IsHistorical) ||
+                   (filters.Contains("missing") && !folder.FolderExists) ||
+                   (filters.Contains("drive") && folder.IsCloudDrive) ||
+                   (filters.Contains("unknown") && folder.IsUnknownProvider);
+        }
+
+        private void RefreshCloudFilterButtonStyles()
+        {
+            HashSet<string> filters = settings.ParseCloudFolderStatusFilters();
+            void Style(Button button, bool on)
+            {
+                button.BackColor = on ? Color.FromArgb(203, 225, 236) : Color.FromArgb(232, 238, 244);
+                button.FlatAppearance.BorderColor = on ? Color.FromArgb(28, 100, 144) : Color.FromArgb(190, 199, 210);
+            }
+            foreach (var button in cloudFilterButtons.Concat(cloudFilterExtraButtons).Where(b => !b.IsDisposed))
+            {
+                Style(button, filters.Contains(button.Tag as string ?? ""));
+            }
+            foreach (var button in cloudOnlySyncRootButtons.Where(b => b != null && !b.IsDisposed))
+            {
+                Style(button, settings.CloudFolderOnlySyncRoots);
             }
         }
     }
