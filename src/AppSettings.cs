@@ -443,15 +443,15 @@ internal sealed class AppSettings
             // Unparsable numbers fall back to the global limits current at parse time. Normalize
             // bounds those globals before it reparses the profiles, so these fallbacks stay in the
             // global range.
-            double minFree = double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double n1) ? n1 : MinFreeGB;
-            double minPercent = double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double n2) ? n2 : MinFreePercent;
-            int temperature = int.TryParse(parts[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n3) ? n3 : SmartTemperatureWarningC;
+            double minFree = double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedMinFree) ? parsedMinFree : MinFreeGB;
+            double minPercent = double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedMinPercent) ? parsedMinPercent : MinFreePercent;
+            int temperature = int.TryParse(parts[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedTemperature) ? parsedTemperature : SmartTemperatureWarningC;
             bool customSpace = parts[5] == "1" || parts[5].Equals("true", StringComparison.OrdinalIgnoreCase);
             bool customTemperature = parts[6] == "1" || parts[6].Equals("true", StringComparison.OrdinalIgnoreCase);
             bool backup = parts.Length > 7 && (parts[7] == "1" || parts[7].Equals("true", StringComparison.OrdinalIgnoreCase));
             // A stored missing-days value is bounded to 1–365, so 0 becomes 1 and 999 becomes 365.
             // An absent or unreadable value takes the global setting instead.
-            int missing = parts.Length > 8 && int.TryParse(parts[8], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n4) ? Compat.Clamp(n4, 1, 365) : ExternalBackupMissingDays;
+            int missing = parts.Length > 8 && int.TryParse(parts[8], NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedMissing) ? Compat.Clamp(parsedMissing, 1, 365) : ExternalBackupMissingDays;
             string backupSchedule = parts.Length > 10 ? NormalizeBackupSchedule(DecodePart(parts[9])) : "";
             // With eleven fields the change time is at index 10, after the backup schedule at
             // index 9. With ten fields there is no schedule and the change time is at index 9.

@@ -576,9 +576,9 @@ namespace Festplattenwarner
                 HistoryEntry first = history.First();
                 HistoryEntry last = history.Last();
                 g.DrawString(first.CheckedAt.ToString("dd.MM. HH:mm"), labelFont, mutedText, plot.Left, plot.Bottom + 8);
-                using (StringFormat right2 = new StringFormat { Alignment = StringAlignment.Far })
+                using (StringFormat right = new StringFormat { Alignment = StringAlignment.Far })
                 {
-                    g.DrawString(last.CheckedAt.ToString("dd.MM. HH:mm"), labelFont, mutedText, new RectangleF(plot.Right - 120, plot.Bottom + 8, 120, 18), right2);
+                    g.DrawString(last.CheckedAt.ToString("dd.MM. HH:mm"), labelFont, mutedText, new RectangleF(plot.Right - 120, plot.Bottom + 8, 120, 18), right);
                 }
 
                 string summary = string.Format("{0:N1}% {1} | {2:N1} GB {3}", UsedPercent(last), I18n.T(settings, "UsedPct"), FreeGb(last), I18n.T(settings, "FreeGb"));

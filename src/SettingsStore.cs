@@ -394,7 +394,7 @@ internal static class SettingsStore {
         if (val is int i) return i != 0;
         if (val is string s) {
             if (bool.TryParse(s, out var b)) return b;
-            if (int.TryParse(s, out var i2)) return i2 != 0;
+            if (int.TryParse(s, out var number)) return number != 0;
         }
         return fallback;
     }
