@@ -359,13 +359,14 @@ namespace Festplattenwarner
             // The known list is read before new drives are remembered. A drive first seen in this
             // scan is not compared against itself until the next scan.
             List<KnownExternalDrive> known = settings.ParseKnownExternalDrives();
+            List<KnownExternalDrive> present = known.Where(delegate(KnownExternalDrive drive) { return KnownExternalPresent(drive, externalRecords); }).ToList();
             if (known.Count > 0)
             {
                 // A known drive counts as present if any external record has its letter or matches
                 // its identity. A drive that merely changed letter is therefore not reported
                 // missing.
                 List<KnownExternalDrive> missing = known
-                    .Where(delegate(KnownExternalDrive drive) { return !KnownExternalPresent(drive, externalRecords); })
+                    .Where(delegate(KnownExternalDrive drive) { return !present.Contains(drive); })
                     .OrderBy(delegate(KnownExternalDrive drive) { return ExternalDriveLabel(drive); }, StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 if (missing.Count > 0)
@@ -425,7 +426,6 @@ namespace Festplattenwarner
 
             // A present known drive keeps its stored placement, so the warnings above still tell
             // where it was remembered; only its last-seen time becomes this check's.
-            List<KnownExternalDrive> present = known.Where(delegate(KnownExternalDrive drive) { return KnownExternalPresent(drive, externalRecords); }).ToList();
             present.ForEach(delegate(KnownExternalDrive drive) { drive.LastSeenAt = snapshot.CheckedAt; });
             if (present.Count > 0)
             {

@@ -33,10 +33,14 @@ namespace Festplattenwarner
         {
             var watch = Stopwatch.StartNew();
             var result = ReadHardDiskSentinel(logger);
-            result.SmartctlFound = IsSmartctlAvailable();
+            // ReadSmartctl looks for smartctl itself; beside Hard Disk Sentinel it is only looked up.
             if (result.Devices.Count == 0)
             {
                 ReadSmartctl(result, logger);
+            }
+            else
+            {
+                result.SmartctlFound = IsSmartctlAvailable();
             }
             return Finish(result, settings, watch, logger);
         }
